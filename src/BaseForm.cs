@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace CefTools
 {
-    public class BaseForm : Form
+    public class BaseForm : System.Windows.Forms.Form
     {
         [DllImport("user32.dll", EntryPoint = "IsZoomed", SetLastError = true)]
         private static extern bool IsZoomed(IntPtr hWnd);

@@ -97,6 +97,41 @@ namespace CefTools
         private Label ctrlTop;
         #endregion
         #region 初始化
+        public Form(string[] args)
+        {
+            ts = DateTime.UtcNow.Ticks;
+            SYSTEM_PATH = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+            ENVIRONMENT_PATH = Environment.GetEnvironmentVariable("PATH");
+            CACHE_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CefTools", "Cache");
+            Directory.CreateDirectory(CACHE_PATH);
+            Directory.SetCurrentDirectory(SYSTEM_PATH);
+            if (!Cef.IsInitialized)
+            {
+                CefSettings settings = new CefSettings();
+                settings.CachePath = CACHE_PATH;
+                settings.RegisterScheme(new CefCustomScheme { SchemeName = "local", SchemeHandlerFactory = new CefSchemeHandlerFactory() });
+                Cef.Initialize(settings);
+            }
+            lockObject = new object();
+            InitializeComponent();
+            InitFieldInfo();
+            formStorage = new ConcurrentDictionary<string, object>();
+            cef = new CefModel.JLCef(web, this);
+            serialPort = CefBinder.Bind(web, this, cef);
+            settingForm();
+            lastScreen = Screen.FromControl(this);
+            web.FrameLoadStart += dn;
+            web.FrameLoadEnd += dp;
+            web.AddressChanged += dq;
+            SonFormID = 1;
+            if (args.Length >= 3)
+            {
+                cef.FIRST_PROJECT = args[2];
+            }
+            string startUrl = ConfigurationManager.AppSettings["StartUrl"];
+            web.Load(startUrl.Contains("://") ? startUrl : Path.Combine(SYSTEM_PATH, startUrl));
+        }
+
         private void InitFieldInfo()
         {
             formActivatedAndDeacticatedFormCodes = new ConcurrentDictionary<int, string>();
@@ -108,6 +143,7 @@ namespace CefTools
         {
             notifyIcon.Visible = true;
             notifyIcon.Text = this.Text;
+            notifyIcon.Icon = this.Icon;
             settingCtrl();
             // Aqua is both the background and the transparency key, so any part of the form that
             // the browser does not cover shows through.
@@ -331,6 +367,28 @@ namespace CefTools
         #region 设置界面边框是否允许拖动
         public void setCtrlVisible(bool visible)
         {
+            if (!visible)
+            {
+                // When the edge handles are hidden, MaximizedBounds is set to the monitor's
+                // working area, offset from that monitor's origin.
+                Screen currentScreen = Screen.FromHandle(this.Handle);
+                Rectangle screenWorkArea = currentScreen.WorkingArea;
+                Rectangle screenArea = currentScreen.Bounds;
+                this.MaximizedBounds = new Rectangle(
+                                        screenWorkArea.X - screenArea.X,
+                                        screenWorkArea.Y - screenArea.Y,
+                                        screenWorkArea.Width,
+                                        screenWorkArea.Height);
+            }
+            ctrlCornerLT.Visible = visible;
+            ctrlCornerLB.Visible = visible;
+            ctrlCornerRB.Visible = visible;
+            ctrlCornerRT.Visible = visible;
+            ctrlBottom.Visible = visible;
+            ctrlRight.Visible = visible;
+            ctrlTop.Visible = visible;
+            ctrlLeft.Visible = visible;
+            this.web.BringToFront();
         }
         /// <summary>
         /// Visibility of the top-left corner stands for the visibility of all the resize grips.

@@ -530,6 +530,11 @@ namespace CefTools
         public GoBackForm(string[] args)
         {
             InitializeComponent();
+            this.ts = DateTime.Now.ToUniversalTime().Ticks;
+            this.formStorage = new ConcurrentDictionary<string, object>();
+            this.cef = new CefModel.JLCef(this.popupWeb, this);
+            this.serialPort = CefModel.CefBinder.Bind(this.popupWeb, this, this.cef);
+            this.lastScreen = Screen.FromControl(this);
             // The window starts maximized, so the handles stay hidden here. The 800 by 500 size
             // set after this is what applies once the window is restored.
             this.WindowState = System.Windows.Forms.FormWindowState.Maximized;

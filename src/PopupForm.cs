@@ -55,6 +55,29 @@ namespace CefTools
             this.popupWeb.Load(url);
         }
 
+        public PopupForm(string[] args)
+        {
+            InitializeComponent();
+            this.ts = DateTime.Now.ToUniversalTime().Ticks;
+            this.InitFieldInfo();
+            this.formStorage = new ConcurrentDictionary<string, object>();
+            this.cef = new CefModel.JLCef(this.popupWeb, this);
+            this.serialPort = CefModel.CefBinder.Bind(this.popupWeb, this, this.cef);
+            this.settingForm();
+            this.lastScreen = Screen.FromControl(this);
+            this.popupWeb.AddressChanged += PopupWeb_AddressChanged;
+            this.popupWeb.FrameLoadStart += (object s, FrameLoadStartEventArgs e) =>
+            {
+                tick("start " + e.Url);
+                System.IO.Directory.SetCurrentDirectory(Form.SYSTEM_PATH);
+            };
+            this.popupWeb.FrameLoadEnd += (object s, FrameLoadEndEventArgs e) =>
+            {
+                tick("end " + e.Url);
+                System.IO.Directory.SetCurrentDirectory(Form.SYSTEM_PATH);
+            };
+        }
+
         /// <summary>
         /// Left empty, so title changes in the page do not change the window caption.
         /// </summary>
@@ -357,6 +380,28 @@ namespace CefTools
 
         public void setCtrlVisible(bool visible)
         {
+            if (!visible)
+            {
+                // When the edge handles are hidden, MaximizedBounds is set to the monitor's
+                // working area, offset from that monitor's origin.
+                Screen currentScreen = Screen.FromHandle(this.Handle);
+                Rectangle screenWorkArea = currentScreen.WorkingArea;
+                Rectangle screenArea = currentScreen.Bounds;
+                this.MaximizedBounds = new Rectangle(
+                                        screenWorkArea.X - screenArea.X,
+                                        screenWorkArea.Y - screenArea.Y,
+                                        screenWorkArea.Width,
+                                        screenWorkArea.Height);
+            }
+            ctrlCornerLT.Visible = visible;
+            ctrlCornerLB.Visible = visible;
+            ctrlCornerRB.Visible = visible;
+            ctrlCornerRT.Visible = visible;
+            ctrlBottom.Visible = visible;
+            ctrlRight.Visible = visible;
+            ctrlTop.Visible = visible;
+            ctrlLeft.Visible = visible;
+            this.popupWeb.BringToFront();
         }
 
         /// <summary>

@@ -690,7 +690,7 @@ namespace CefTools.CefModel
                 WaveOutEvent waveout = new WaveOutEvent();
                 waveout.Init(reader);
                 waveout.Play();
-                waveout.PlaybackStopped += (object sender, StoppedEventArgs e) =>
+                waveout.PlaybackStopped += (object sender, NAudio.Wave.StoppedEventArgs e) =>
                 {
                     Console.WriteLine("播放完成");
                     waveout.Dispose();

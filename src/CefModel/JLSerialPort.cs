@@ -2,8 +2,6 @@ using CefSharp;
 using CefSharp.WinForms;
 using CefTools.SerialPortHelper;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using RJCP.IO.Ports;

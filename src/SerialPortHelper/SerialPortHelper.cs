@@ -36,8 +36,65 @@ namespace CefTools.SerialPortHelper
 
     }
 
+    /// <summary>
+    /// 配置参数对象（页面读取用），停止位和校验位以名称表示
+    /// </summary>
+    public class ConfigConTypeClass
+    {
+        public ConfigConTypeClass(ConfigComType config)
+        {
+            PortName = config.PortName;
+            BaudRate = config.BaudRate;
+            DataBits = config.DataBits;
+            StopBits = SerialPortStreamHelper.GetStopBits(config.StopBits);
+            Parity = SerialPortStreamHelper.GetParity(config.Parity);
+            ReadBufferSize = config.ReadBufferSize;
+            ReceivedBytesThreshold = config.ReceivedBytesThreshold;
+        }
 
+        public string PortName { get; set; }
+        public int BaudRate { get; set; }
+        public int DataBits { get; set; }
+        public string StopBits { get; set; }
+        public string Parity { get; set; }
+        public int ReadBufferSize { get; set; }
+        public int ReceivedBytesThreshold { get; set; }
+    }
 
+    /// <summary>
+    /// 串口数据转换
+    /// </summary>
+    public static class SerialData
+    {
+        //16进制字符串转字节数组，如 "01 02 FF"
+        public static byte[] ToHexByteArray(string hexString)
+        {
+            string hex = System.Text.RegularExpressions.Regex.Replace(hexString, "[^0-9A-Fa-f]", "");
+            if (hex.Length % 2 != 0)
+            {
+                hex = "0" + hex;
+            }
+            byte[] bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            }
+            return bytes;
+        }
 
+        public static byte[] ToByteArray(string str, System.Text.Encoding encoding)
+        {
+            return encoding.GetBytes(str);
+        }
 
+        public static byte[] ToByteArray(string str)
+        {
+            return ToByteArray(str, System.Text.Encoding.Default);
+        }
+
+        public static string ToString(byte[] bytes, System.Text.Encoding encoding)
+        {
+            return encoding.GetString(bytes);
+        }
+    }
 }
