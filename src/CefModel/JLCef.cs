@@ -432,6 +432,7 @@ namespace CefTools.CefModel
                     using (FileStream fs = new FileStream(filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                     {
                         fs.Write(bytes, 0, bytes.Length);
+                        fs.Flush();
                         await callback.ExecuteAsync(true);
                     }                                     
 
@@ -468,6 +469,7 @@ namespace CefTools.CefModel
                         }
 
                         fs.Write(buffByte, 0, buffByte.Length);
+                        fs.Flush();
                         await callback.ExecuteAsync(true);
                     }                   
                 }

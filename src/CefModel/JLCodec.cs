@@ -48,7 +48,7 @@ namespace CefTools.CefModel
                 // Invalid UTF-8 sequences do not throw here; they decode to U+FFFD, so code 0 does
                 // not prove the input was valid.
                 string result = System.Text.Encoding.UTF8.GetString(bytes);
-                return JLResponseCodec.newInstance(0, result);
+                return JLResponseCodec.newInstance(0, (object)result);
             } catch (Exception e) {
                 return JLResponseCodec.newInstance(-1, e.Message);
             }
@@ -60,7 +60,7 @@ namespace CefTools.CefModel
                 // An odd byte count leaves a trailing half character, which is decoded as U+FFFD
                 // instead of failing.
                 string result = System.Text.Encoding.Unicode.GetString(bytes);
-                return JLResponseCodec.newInstance(0, result);
+                return JLResponseCodec.newInstance(0, (object)result);
             } catch (Exception e) {
                 return JLResponseCodec.newInstance(-1, e.Message);
             }

@@ -59,6 +59,7 @@ namespace CefTools.Tests
         public readonly OutputLines Output = new OutputLines();
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "ceftools-tests-" + Guid.NewGuid().ToString("N"));
         public CefTools.Form Main;
+        public string StartAddress;
         private int pages;
 
         public AppFixture()
@@ -77,6 +78,7 @@ namespace CefTools.Tests
             ui.Start();
             Assert.True(shown.WaitOne(30000), "main window shown");
             Output.WaitFor(0, l => l.StartsWith("end "));
+            StartAddress = CefTools.Form.ParentWeb.Address;
         }
 
         public string Page(string script)

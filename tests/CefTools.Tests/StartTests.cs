@@ -21,7 +21,7 @@ namespace CefTools.Tests
             string start = Path.Combine(CefTools.Form.SYSTEM_PATH, ConfigurationManager.AppSettings["StartUrl"]);
             Assert.True(app.Main.Visible);
             Assert.Equal(ConfigurationManager.AppSettings["AppName"], app.Main.Text);
-            Assert.Equal(start, CefTools.Form.ParentWeb.Address);
+            Assert.Equal(start, app.StartAddress);
             Assert.NotNull(app.Main.Icon);
         }
     }
