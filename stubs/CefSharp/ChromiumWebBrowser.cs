@@ -43,6 +43,7 @@ namespace CefSharp.WinForms
         public ChromiumWebBrowser()
         {
             SetStyle(ControlStyles.Selectable, true);
+            BackColor = System.Drawing.Color.White;
             TabStop = true;
         }
 

@@ -199,10 +199,12 @@ setTimeout(function () {
             }
             string page = app.Page("console.log('bye'); JLCef.exitApplication();");
             string config = Path.Combine(dir, "CefTools.exe.config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("example/index.html", page));
+            File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config), "key=\"StartUrl\" value=\"[^\"]*\"", "key=\"StartUrl\" value=\"" + page + "\""));
             Process p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "CefTools.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            Assert.True(p.WaitForExit(30000));
+            bool exited = p.WaitForExit(30000);
+            if (!exited) p.Kill();
             string output = p.StandardOutput.ReadToEnd();
+            Assert.True(exited, output);
             Assert.Equal(0, p.ExitCode);
             Assert.Contains("bye", output);
         }
