@@ -102,7 +102,7 @@ namespace CefTools.CefModel
                 StopBits = StopBits.One,
                 Parity = Parity.None
             };
-            msgEncoding = "utf-8";
+            msgEncoding = "UTF-8";
             sendFormat = SerialFormat.String;
             receiveFormat = SerialFormat.String;
         }
