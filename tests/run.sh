@@ -3,6 +3,5 @@
 set -e
 cd "$(dirname "$0")/.."
 dotnet build tests/CefTools.Tests/CefTools.Tests.csproj -nologo -v q
-export MONO_IOMAP=all
 xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     src/bin/Debug/net48/CefTools.Tests.dll -noshadow -parallel none "$@"

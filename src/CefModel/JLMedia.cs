@@ -31,7 +31,7 @@ namespace CefTools.CefModel
             // Both temp paths sit in a shared CefTools folder and are reused by every call, so
             // overlapping conversions overwrite each other's files.
             TMP_DECODE = Path.GetTempPath() + "CefTools\\tmp_decode_file";
-            TMP_TEST = Path.GetTempPath() + "CefTools\\tmp_test_file";
+            TMP_TEST = Path.GetTempPath() + "CefTools\\tmp_test_file.wav";
         }
 
         /// <summary>
@@ -51,12 +51,12 @@ namespace CefTools.CefModel
                 Dictionary<string, object> ret_dic = new Dictionary<string, object>();
                 ret_dic.Add("code", -1);
                 ret_dic.Add("msg", e.Message);
-                // onError is fired with just true; ret_dic is built but not passed.
+                // onError gets ret_dic with the code and message of the failure.
                 if (onError != null)
                 {
                     if (onError.CanExecute && !onError.IsDisposed)
                     {
-                        onError.ExecuteAsync(true);
+                        onError.ExecuteAsync(ret_dic);
                     }
                 }
             }
@@ -87,7 +87,7 @@ namespace CefTools.CefModel
                 {
                     if (onError.CanExecute && !onError.IsDisposed)
                     {
-                        onError.ExecuteAsync(true);
+                        onError.ExecuteAsync(ret_dic);
                     }
                 }
             }
