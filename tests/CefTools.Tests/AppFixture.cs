@@ -97,7 +97,9 @@ namespace CefTools.Tests
             string path = Page(script);
             int from = Output.Count;
             Main.Invoke(new Action(() => CefTools.Form.ParentWeb.Load(path)));
-            return Output.WaitFor(from, l => l == until);
+            List<string> before = Output.WaitFor(from, l => l.StartsWith("start " + path + ":"));
+            from += before.FindIndex(l => l.StartsWith("start " + path + ":"));
+            return Output.WaitFor(from, l => l == until).ToList();
         }
 
         public void Dispose()
