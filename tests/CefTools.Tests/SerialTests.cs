@@ -25,6 +25,7 @@ namespace CefTools.Tests
             Peer = Path.Combine(dir, Path.GetFileName(Port) + ".peer");
             socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + Peer) { UseShellExecute = false });
             for (int i = 0; i < 50 && !(File.Exists(Port) && File.Exists(Peer)); i++) Thread.Sleep(100);
+            Process.Start(new ProcessStartInfo("stty", "-F " + Peer + " raw -echo") { UseShellExecute = false }).WaitForExit();
             peer = new FileStream(Peer, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
         }
 
@@ -164,6 +165,7 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
         public void MissingPortAndClosedPortAndEmptyMessageGiveErrors()
         {
             List<string> lines = app.Run(@"
+JLSerialPort.closeSerialPort();
 JLSerialPort.setSerialPortConfig({PortName: '/dev/ttyUSB999'});
 var o = JLSerialPort.openSerialPort(), s = JLSerialPort.sendMsg('x'), l = JLSerialPort.sendMsgLoop('x');
 console.log('errors ' + o.code + ' ' + o.msg + ' | ' + s.msg + ' | ' + l.msg + ' | ' + JLSerialPort.setLogFilePath('').code + ' ' + JLSerialPort.setLogFileMaxSize(-1).code);
