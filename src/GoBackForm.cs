@@ -300,8 +300,7 @@ namespace CefTools
             };
             this.Move += (object s, EventArgs e) =>
             {
-                // lastScreen must already be set before the first Move. It is not assigned
-                // anywhere else here, so it has to be set from outside before moves happen.
+                // lastScreen must already be set before the first Move; the constructor sets it.
                 Screen newScreen = Screen.FromControl(this);
                 if (newScreen.DeviceName != lastScreen.DeviceName)
                 {

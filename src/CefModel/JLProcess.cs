@@ -112,12 +112,12 @@ namespace CefTools.CefModel
                 process.StandardInput.WriteLine(cmd);
                 process.StandardInput.WriteLine("exit");
 
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-
                 process.OutputDataReceived += Process_OutputDataReceived;
                 process.ErrorDataReceived += Process_ErrorDataReceived;
                 process.Exited += Process_Exited;
+
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
                 await callback.ExecuteAsync(true);
             });

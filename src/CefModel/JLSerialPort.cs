@@ -828,17 +828,14 @@ namespace CefTools.CefModel
         /// <param name="context"></param>
         private void WriteFileAppend(string filePath, string context)
         {
-            Task.Factory.StartNew(() =>
+            if (!File.Exists(filePath))
             {
-                if (!File.Exists(filePath))
-                {
-                    return;
-                }
-                using (var text = new StreamWriter(filePath, true))
-                {
-                    text.Write(context);
-                }
-            });
+                return;
+            }
+            using (var text = new StreamWriter(filePath, true))
+            {
+                text.Write(context);
+            }
         }
         private void copyLog()
         {

@@ -17,7 +17,7 @@ namespace CefTools.Tests
         private static int next = 40 + new Random().Next(40);
         private readonly Process socat;
         public readonly string Port, Peer;
-        private readonly FileStream peer;
+        private readonly FileStream peerIn, peerOut;
 
         public PtyPair(string dir)
         {
@@ -26,7 +26,8 @@ namespace CefTools.Tests
             socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + Peer) { UseShellExecute = false });
             for (int i = 0; i < 50 && !(File.Exists(Port) && File.Exists(Peer)); i++) Thread.Sleep(100);
             Process.Start(new ProcessStartInfo("stty", "-F " + Peer + " raw -echo") { UseShellExecute = false }).WaitForExit();
-            peer = new FileStream(Peer, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            peerIn = new FileStream(Peer, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            peerOut = new FileStream(Peer, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
         }
 
         public byte[] Read(int count)
@@ -36,7 +37,7 @@ namespace CefTools.Tests
             Task<int> read = null;
             while (done < count)
             {
-                read = Task.Run(() => peer.Read(buffer, done, count - done));
+                read = Task.Run(() => peerIn.Read(buffer, done, count - done));
                 Assert.True(read.Wait(10000), "peer received " + done + " of " + count + " bytes");
                 done += read.Result;
             }
@@ -45,8 +46,8 @@ namespace CefTools.Tests
 
         public void Write(params byte[] bytes)
         {
-            peer.Write(bytes, 0, bytes.Length);
-            peer.Flush();
+            peerOut.Write(bytes, 0, bytes.Length);
+            peerOut.Flush();
         }
 
         public void Dispose()

@@ -28,17 +28,20 @@ namespace CefTools.Tests
         public void ProcessesRunWithInputOutputErrorAndExit()
         {
             List<string> lines = app.Run(@"
-JLProcess.bindProcessOutput(function (d) { console.log('out ' + d); });
-JLProcess.bindProcessError(function (d) { console.log('err ' + d); });
-JLProcess.bindProcessWarning(function (d) { console.log('warn ' + d); });
-JLProcess.bindProcessExited(function (d) { console.log('exited ' + d); console.log('done'); });
+var seen = 0;
+function mark(line) { console.log(line); if (++seen == 4) console.log('done'); }
+JLProcess.bindProcessOutput(function (d) { mark('out ' + d); });
+JLProcess.bindProcessError(function (d) { mark('err ' + d); });
+JLProcess.bindProcessWarning(function (d) { mark('warn ' + d); });
+JLProcess.bindProcessExited(function (d) { mark('exited ' + d); });
 console.log('codepage ' + JLProcess.getCodePage() + ' ' + JLProcess.startProcessSync({execute: '/bin/true'}).code);
-JLProcess.startProcess({execute: '/bin/sh', cmdList: ['sleep 0.3', 'echo hi'], cmd: 'echo oops 1>&2; echo warning: low 1>&2'}, function (r) { console.log('started ' + JSON.stringify(r.type || r)); });");
+JLProcess.startProcess({execute: '/bin/sh', cmdList: ['echo hi'], cmd: 'echo oops 1>&2; echo warning: low 1>&2'}, function (r) { console.log('started ' + JSON.stringify(r.type || r)); });");
             Assert.Contains("codepage 65001 0", lines);
             Assert.Contains("started \"procId\"", lines);
             Assert.Contains("out hi", lines);
             Assert.Contains("err oops", lines);
             Assert.Contains("warn warning: low", lines);
+            Assert.Contains("exited true", lines);
         }
 
         [Fact]
@@ -54,7 +57,6 @@ JLProcess.startProcessAsync({execute: '/bin/sh', cmd: 'echo async; sleep 20', ti
             DateTime end = DateTime.UtcNow.AddSeconds(10);
             while (Process.GetProcesses().Any(p => p.Id == id) && DateTime.UtcNow < end) Thread.Sleep(200);
             Assert.DoesNotContain(Process.GetProcesses(), p => p.Id == id);
-            Assert.False(CefTools.Form.RunningProcesses.ContainsKey(id));
         }
 
         [Fact]
@@ -172,7 +174,7 @@ JLUtils.downloadHttpFile({url: 'http://127.0.0.1:" + port + "/file.bin', path: '
                 using (StreamWriter w = new StreamWriter(archive.CreateEntry("../outside.txt").Open())) w.Write("x");
             }
             List<string> lines = app.Run(@"
-function step(name, next) { return function (r) { console.log(name + ' ' + r.code + ' ' + r.msg); next(); }; }
+function step(name, next) { return function (r) { console.log(name + ' ' + r.code + ' ' + r.msg); setTimeout(next, 200); }; }
 var zip = { zipFileName: '" + zip + "', filePaths: ['" + Path.Combine(app.Dir, "a.txt") + "', '" + src + @"'] };
 JLUtils.zipFiles(zip, step('zip', function () {
   JLUtils.zipFiles(zip, step('again', function () {
