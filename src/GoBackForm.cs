@@ -546,6 +546,7 @@ namespace CefTools
             this.popupWeb.AddressChanged += ed;
             this.popupWeb.FrameLoadStart += (object s, FrameLoadStartEventArgs e) =>
             {
+                tick("start " + e.Url);
                 // The working directory is reset to SYSTEM_PATH at the start and end of every
                 // frame load, so that relative paths elsewhere resolve from that directory during
                 // loading.
@@ -553,6 +554,7 @@ namespace CefTools
             };
             this.popupWeb.FrameLoadEnd += (object s, FrameLoadEndEventArgs e) =>
             {
+                tick("end " + e.Url);
                 Directory.SetCurrentDirectory(Form.SYSTEM_PATH);
             };
         }
