@@ -133,8 +133,8 @@ namespace CefSharp.WinForms
         private string Resolve(string url)
         {
             if (string.IsNullOrEmpty(url) || url.Contains("://") || Path.IsPathRooted(url) || Address == null) return url;
-            string current = Address.StartsWith("file://") ? new Uri(Address).LocalPath : Address;
             if (Address.Contains("://") && !Address.StartsWith("file://")) return new Uri(new Uri(Address), url).ToString();
+            string current = Address.StartsWith("file://") ? new Uri(Address).LocalPath : Address;
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(current), url));
         }
 
@@ -172,8 +172,9 @@ namespace CefSharp.WinForms
                 CefCustomScheme custom = Cef.Settings?.Schemes.FirstOrDefault(s => string.Equals(s.SchemeName, scheme, StringComparison.OrdinalIgnoreCase));
                 if (custom != null)
                 {
-                    ResourceHandler handler = custom.SchemeHandlerFactory.Create(this, null, scheme, new Request(url)) as ResourceHandler;
-                    if (handler == null || handler.ProcessRequestAsync(new Request(url), new Callback()) != CefReturnValue.Continue || handler.Stream == null)
+                    Request request = new Request(url);
+                    ResourceHandler handler = custom.SchemeHandlerFactory.Create(this, null, scheme, request) as ResourceHandler;
+                    if (handler == null || handler.ProcessRequestAsync(request, new Callback()) != CefReturnValue.Continue || handler.Stream == null)
                     {
                         Console.WriteLine("Failed to load " + url);
                         return null;

@@ -133,13 +133,11 @@ namespace RJCP.IO.Ports
         public override void Write(byte[] buffer, int offset, int count)
         {
             if (!IsOpen) throw new InvalidOperationException("Port not open");
-            byte[] data = new byte[count];
-            Array.Copy(buffer, offset, data, 0, count);
             int done = 0;
             while (done < count)
             {
                 byte[] rest = new byte[count - done];
-                Array.Copy(data, done, rest, 0, rest.Length);
+                Array.Copy(buffer, offset + done, rest, 0, rest.Length);
                 long n = write(fd, rest, (IntPtr)rest.Length).ToInt64();
                 if (n > 0)
                 {
