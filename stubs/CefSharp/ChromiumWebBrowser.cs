@@ -38,6 +38,7 @@ namespace CefSharp.WinForms
         private Engine engine;
         private readonly Dictionary<int, Timer> timers = new Dictionary<int, Timer>();
         private int timerId;
+        private readonly Queue<Action> pending = new Queue<Action>();
         internal int Generation;
 
         public ChromiumWebBrowser()
@@ -45,6 +46,7 @@ namespace CefSharp.WinForms
             SetStyle(ControlStyles.Selectable, true);
             BackColor = System.Drawing.Color.White;
             TabStop = true;
+            AllowDrop = true;
         }
 
         public bool ActivateBrowserOnCreation { get; set; }
@@ -289,8 +291,20 @@ namespace CefSharp.WinForms
                 catch (Exception e) { done.SetException(e); }
             };
             if (IsDisposed || !IsHandleCreated) done.SetException(new InvalidOperationException("browser is not ready"));
-            else BeginInvoke(run);
+            else
+            {
+                lock (pending) pending.Enqueue(run);
+                BeginInvoke(new Action(RunNext));
+            }
             return done.Task;
+        }
+
+        // Mono's BeginInvoke does not keep the order of its calls: each runs the oldest pending action.
+        private void RunNext()
+        {
+            Action next;
+            lock (pending) next = pending.Dequeue();
+            next();
         }
 
         private void RunOnUi(Action action)

@@ -1,5 +1,5 @@
 // Replacement for WindowsAPICodePack's CommonOpenFileDialog (not served): only the members
-// CefTools calls, handing on to the WinForms folder and file dialogs.
+// CefTools calls (a folder picker, as JLCef sets it), handing on to the WinForms folder dialog.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -28,22 +28,10 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         public CommonFileDialogResult ShowDialog(IntPtr ownerWindowHandle)
         {
             fileNames.Clear();
-            IWin32Window owner = new Owner(ownerWindowHandle);
-            if (IsFolderPicker)
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog { Description = Title, SelectedPath = InitialDirectory ?? "" })
             {
-                using (FolderBrowserDialog dialog = new FolderBrowserDialog { Description = Title, SelectedPath = InitialDirectory ?? "" })
-                {
-                    if (dialog.ShowDialog(owner) != DialogResult.OK) return CommonFileDialogResult.Cancel;
-                    fileNames.Add(dialog.SelectedPath);
-                }
-            }
-            else
-            {
-                using (OpenFileDialog dialog = new OpenFileDialog { Title = Title, InitialDirectory = InitialDirectory, FileName = DefaultFileName, Multiselect = Multiselect })
-                {
-                    if (dialog.ShowDialog(owner) != DialogResult.OK) return CommonFileDialogResult.Cancel;
-                    fileNames.AddRange(dialog.FileNames);
-                }
+                if (dialog.ShowDialog(new Owner(ownerWindowHandle)) != DialogResult.OK) return CommonFileDialogResult.Cancel;
+                fileNames.Add(dialog.SelectedPath);
             }
             return CommonFileDialogResult.Ok;
         }

@@ -175,17 +175,21 @@ console.log('done');");
         {
             string child = app.Page(@"
 JLMessage.bindMessage('greet', function (r) { console.log('child got ' + r.msg); });
+var seq = [];
+JLMessage.bindMessage('seq', function (r) { seq.push(r.msg); if (seq.length == 40) console.log('child seq ' + seq.join()); });
 console.log('child ready ' + JLCef.getCurFormID());");
             List<string> lines = app.Run(@"
 var id = JLCef.newWindow('" + Js(child) + @"', {});
 setTimeout(function () {
   JLMessage.sendMessage('greet', 'hi');
+  for (var i = 1; i <= 40; i++) JLMessage.sendMessage('seq', '' + i);
   JLMessage.sendMessageToAll('all');
   setTimeout(function () { JLCef.runChildrenCode(id, ""JLCef.closeWindow()""); console.log('done'); }, 300);
 }, 500);", "done");
             Assert.Contains(lines, l => l.StartsWith("child ready "));
             Assert.Contains("child got hi", lines);
             Assert.Contains("child got all", lines);
+            Assert.Contains("child seq " + string.Join(",", Enumerable.Range(1, 40)), lines);
         }
 
         [Fact]
