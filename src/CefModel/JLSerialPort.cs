@@ -335,7 +335,6 @@ namespace CefTools.CefModel
             {
                 return;
             }
-            Task.Run(async () =>
             {
                 try
                 {
@@ -346,7 +345,7 @@ namespace CefTools.CefModel
                     }
                     if (!isProcessRecvData)
                     {
-                        await outputFunctionName.ExecuteAsync(arrData);
+                        outputFunctionName.ExecuteAsync(arrData);
                         return;
                     }
                     var data = "";
@@ -374,13 +373,13 @@ namespace CefTools.CefModel
                     }
 
 
-                    await outputFunctionName.ExecuteAsync(data);
+                    outputFunctionName.ExecuteAsync(data);
                 }
                 catch (Exception ex)
                 {
                     WriteErrorLog("接收串口数据时出错，原因：" + ex.Message);
                 }
-            });
+            }
 
         }
 

@@ -38,10 +38,11 @@ namespace RJCP.IO.Ports
         private static extern int poll(ref PollFd fds, uint nfds, int timeout);
 
         private const int O_RDWR = 2, O_NOCTTY = 0x100, O_NONBLOCK = 0x800;
-        private const short POLLIN = 1, POLLOUT = 4;
+        private const short POLLIN = 1, POLLOUT = 4, POLLERR = 8, POLLHUP = 0x10;
 
         private int fd = -1;
         private Thread reader;
+        private bool gone;
         private readonly Queue<byte> received = new Queue<byte>();
 
         public event EventHandler<SerialDataReceivedEventArgs> DataReceived;
@@ -74,6 +75,7 @@ namespace RJCP.IO.Ports
             int handle = open(PortName, O_RDWR | O_NOCTTY | O_NONBLOCK);
             if (handle < 0) throw new IOException("Cannot open " + PortName + " (errno " + Marshal.GetLastWin32Error() + ")");
             fd = handle;
+            gone = false;
             Stty();
             reader = new Thread(ReadLoop) { IsBackground = true, Name = "SerialPortStream " + PortName };
             reader.Start(handle);
@@ -102,7 +104,19 @@ namespace RJCP.IO.Ports
             while (fd == handle)
             {
                 PollFd p = new PollFd { fd = handle, events = POLLIN };
-                if (poll(ref p, 1, 50) <= 0 || (p.revents & POLLIN) == 0)
+                int ready = poll(ref p, 1, 50);
+                // The device went away: the next Read fails, once DataReceived has reported it.
+                if (ready > 0 && (p.revents & (POLLERR | POLLHUP)) != 0)
+                {
+                    if (!gone)
+                    {
+                        gone = true;
+                        DataReceived?.Invoke(this, new SerialDataReceivedEventArgs());
+                    }
+                    Thread.Sleep(50);
+                    continue;
+                }
+                if (ready <= 0 || (p.revents & POLLIN) == 0)
                 {
                     if (p.revents != 0) Thread.Sleep(50);
                     continue;
@@ -123,6 +137,7 @@ namespace RJCP.IO.Ports
         {
             lock (received)
             {
+                if (received.Count == 0 && gone) throw new IOException(PortName + " is gone");
                 if (received.Count == 0 && IsOpen) Monitor.Wait(received, ReadTimeout < 0 ? Timeout.Infinite : ReadTimeout);
                 int n = Math.Min(count, received.Count);
                 for (int i = 0; i < n; i++) buffer[offset + i] = received.Dequeue();
@@ -145,7 +160,7 @@ namespace RJCP.IO.Ports
                     continue;
                 }
                 PollFd p = new PollFd { fd = fd, events = POLLOUT };
-                if (poll(ref p, 1, 1000) <= 0) throw new IOException("Write to " + PortName + " failed");
+                if (poll(ref p, 1, 1000) <= 0 || (p.revents & (POLLERR | POLLHUP)) != 0) throw new IOException("Write to " + PortName + " failed");
             }
         }
 

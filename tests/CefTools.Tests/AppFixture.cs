@@ -104,6 +104,8 @@ namespace CefTools.Tests
 
         public void Dispose()
         {
+            // The UI thread ends with the main window; one left waiting for X events can hold up the runner's unload.
+            try { Main.Invoke(new Action(() => { Main.UserClose = true; Main.Close(); })); } catch (Exception) { }
             try { Directory.Delete(Dir, true); } catch (Exception) { }
         }
     }

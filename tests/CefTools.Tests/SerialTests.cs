@@ -163,6 +163,37 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
         }
 
         [Fact]
+        public void BurstOfLinesArrivesInOrderAndIsLogged()
+        {
+            string log = Path.Combine(app.Dir, "burst.log");
+            string expected = string.Concat(Enumerable.Range(0, 300).Select(i => "line " + i.ToString("000") + "\n"));
+            using (PtyPair pair = new PtyPair(app.Dir))
+            {
+                Open(pair, "JLSerialPort.setLogFilePath('" + log + "'); JLSerialPort.setLogFileMaxSize(100000); JLSerialPort.enableLogFile(); var all = '';" +
+                    "JLSerialPort.bindProcessOutput(function (d) { all += d; if (all.length >= " + expected.Length + ") console.log('all ' + all.split('\\n').join('|')); });");
+                int from = app.Output.Count;
+                for (int i = 0; i < 300; i += 3) { pair.Write(System.Text.Encoding.ASCII.GetBytes(expected.Substring(i * 9, 27))); Thread.Sleep(1); }
+                Assert.Contains("all " + expected.Replace("\n", "|"), app.Output.WaitFor(from, l => l.StartsWith("all ")));
+                Assert.Equal(expected, File.ReadAllText(log));
+                Exec("JLSerialPort.disableLogFile(); JLSerialPort.closeSerialPort();");
+            }
+        }
+
+        [Fact]
+        public void DeviceThatGoesAwayReachesTheErrorCallbackAndSendFails()
+        {
+            using (PtyPair pair = new PtyPair(app.Dir))
+            {
+                Open(pair, "JLSerialPort.bindProcessError(function (e) { console.log('error ' + e); });");
+                int from = app.Output.Count;
+                pair.Dispose();
+                app.Output.WaitFor(from, l => l.StartsWith("error 接收错误："));
+                Exec("try { JLSerialPort.sendMsg('x'); } catch (e) { console.log('send failed ' + e.message); } JLSerialPort.closeSerialPort();");
+                app.Output.WaitFor(from, l => l.StartsWith("send failed "));
+            }
+        }
+
+        [Fact]
         public void MissingPortAndClosedPortAndEmptyMessageGiveErrors()
         {
             List<string> lines = app.Run(@"
