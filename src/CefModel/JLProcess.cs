@@ -259,8 +259,6 @@ namespace CefTools.CefModel
                     int processId = process.Id;
                     Form.RunningProcesses.TryAdd(processId, process);
                     callback.ExecuteAsync(JLResponse.newInstance(0, "procId", process.Id));
-                    process.BeginOutputReadLine();
-                    process.BeginErrorReadLine();
 
                     process.OutputDataReceived += (object s, DataReceivedEventArgs e) =>
                     {
@@ -312,6 +310,8 @@ namespace CefTools.CefModel
                             callback.ExecuteAsync(JLResponse.newInstance(0, "exited", ""));
                         }
                     };
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     if (cmdList.Count > 0)
                     {
                         foreach (var item in cmdList.ToList())
@@ -478,7 +478,7 @@ namespace CefTools.CefModel
                     proc.Close();
                     proc.Dispose();
                 }
-                foreach (var processName in Process.GetProcesses())
+                foreach (var processName in Process.GetProcesses().Where(HasName))
                 {
                    Console.WriteLine(processName.ProcessName);
                     if (processName.ProcessName == "PING" || processName.ProcessName == "ping" || processName.ProcessName == "make")
@@ -493,6 +493,19 @@ namespace CefTools.CefModel
 
 
 
+
+        // A process that has just ended has no name to read any more (Mono throws); it is passed over.
+        private static bool HasName(Process process)
+        {
+            try
+            {
+                return process.ProcessName != null;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
+        }
 
         /// <summary>
         /// 异步结束进程
@@ -514,7 +527,7 @@ namespace CefTools.CefModel
                     proc.Close();
                     proc.Dispose();
                 }
-                foreach (var processName in Process.GetProcesses())
+                foreach (var processName in Process.GetProcesses().Where(HasName))
                 {
                     Console.WriteLine(processName.ProcessName);
                     if (processName.ProcessName == "PING" || processName.ProcessName == "ping" || processName.ProcessName == "make")
@@ -602,8 +615,6 @@ namespace CefTools.CefModel
                      Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
                      proc.Start();
                      Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
-                     proc.BeginOutputReadLine();
-                     proc.BeginErrorReadLine();
                      proc.OutputDataReceived += (object s, DataReceivedEventArgs e) =>
                      {
                          string output = e.Data;
@@ -642,6 +653,8 @@ namespace CefTools.CefModel
                              shells.Remove(procId);
                          }
                      };
+                     proc.BeginOutputReadLine();
+                     proc.BeginErrorReadLine();
 
                      shells.Add(proc.Id, proc);
                      callback.ExecuteAsync(JLResponse.newInstance(0, "procId", proc.Id));

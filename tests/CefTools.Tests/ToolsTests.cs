@@ -63,17 +63,30 @@ JLProcess.startProcessAsync({execute: '/bin/sh', cmd: 'echo async; sleep 20', ti
         public void ShellTakesCommandsUntilStoppedAndUnknownIdsAreRefused()
         {
             List<string> lines = app.Run(@"
-JLProcess.startProcessShell({execute: '/bin/sh'}, function (r) {
+JLProcess.startProcessShell({execute: '/bin/sh', args: '-c ""echo banner; exec /bin/sh""'}, function (r) {
   if (r.type == 'procId') { JLProcess.writeProcessShell(r.data, 'echo shell'); window.shellId = r.data; }
-  if (r.type == 'output' && r.msg) { console.log('shell ' + r.msg); JLProcess.stopProcessShell(window.shellId); }
+  if (r.type == 'output' && r.msg) { console.log('shell ' + r.msg); if (r.msg == 'shell') JLProcess.stopProcessShell(window.shellId); }
   if (r.type == 'exited') {
     console.log('unknown ' + JLProcess.writeProcessShell(999999, 'x').msg);
     JLProcess.stopProcess(999999, function (s) { console.log('stop ' + s); console.log('done'); });
   }
 });");
-            Assert.Contains("shell shell", lines);
+            Assert.True(lines.IndexOf("shell banner") >= 0 && lines.IndexOf("shell banner") < lines.IndexOf("shell shell"));
             Assert.Contains("unknown 进程ID不存在", lines);
             Assert.Contains("stop true", lines);
+        }
+
+        [Fact]
+        public void StopProcessCallsBackEveryTime()
+        {
+            List<string> lines = app.Run(@"
+function round(n) {
+  JLProcess.startProcess({execute: '/bin/sleep', args: '20'}, function (r) {
+    if (r.type == 'procId') JLProcess.stopProcess(r.data, function (s) { console.log('stopped ' + n + ' ' + s); if (n < 6) round(n + 1); else console.log('done'); });
+  });
+}
+round(1);");
+            Assert.Contains("stopped 6 true", lines);
         }
 
         [Fact]
