@@ -137,6 +137,16 @@ namespace CefTools
             initBaseStyle();
         }
 
+        // 四个角的拖动块放到 size 的四个角上，与 Form_Resize 的放法相同
+        internal static void placeCornerCtrls(Size size, Control lt, Control rt, Control lb, Control rb)
+        {
+            int Length = 10;
+            lt.Location = new Point(0, 0);
+            rt.Location = new Point(size.Width - Length, 0);
+            lb.Location = new Point(0, size.Height - Length);
+            rb.Location = new Point(size.Width - Length, size.Height - Length);
+        }
+
         protected void initBaseStyle()
         {
             // Painting in Aqua with Aqua as the transparency key makes any unpainted background

@@ -92,6 +92,7 @@ namespace CefTools
             ctrlCornerRT.BackColor = Color.Transparent;
             ctrlCornerRT.Size = new Size(10, 10);
             setCtrlVisible(false);
+            panel2.Resize += (object s, EventArgs e) => BaseForm.placeCornerCtrls(panel2.Size, ctrlCornerLT, ctrlCornerRT, ctrlCornerLB, ctrlCornerRB);
             //底部
             ctrlBottom.MouseDown += new MouseEventHandler(CtrlMouseDownEvent);
             ctrlBottom.MouseUp += new MouseEventHandler(CtrlMouseUpEvent);

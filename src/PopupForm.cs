@@ -142,6 +142,7 @@ namespace CefTools
             ctrlCornerRT.Size = new Size(10, 10);
             //util setting ctrlVisible
             setCtrlVisible(false);
+            this.Resize += (object s, EventArgs e) => placeCornerCtrls(this.Size, ctrlCornerLT, ctrlCornerRT, ctrlCornerLB, ctrlCornerRB);
             ctrlBottom.MouseDown += new MouseEventHandler(CtrlMouseDownEvent);
             ctrlBottom.MouseUp += new MouseEventHandler(CtrlMouseUpEvent);
             // Bottom edge: only the height changes and the top stays put. Dragging down 30 px

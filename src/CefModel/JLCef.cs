@@ -1292,10 +1292,10 @@ namespace CefTools.CefModel
 
             if (dic.ContainsKey("zoomLevel"))
             {
-                ZoomLevel = int.Parse(dic["zoomLevel"].ToString());
+                form.GetJLCef().ZoomLevel = int.Parse(dic["zoomLevel"].ToString());
                 form.GetWebInstance().Invoke(new Action(() =>
                 {
-                    form.GetWebInstance().FrameLoadEnd += JLCef_FrameLoadEnd;
+                    form.GetWebInstance().FrameLoadEnd += form.GetJLCef().JLCef_FrameLoadEnd;
                 }));
             }
 
@@ -1360,10 +1360,10 @@ namespace CefTools.CefModel
 
             if (dic.ContainsKey("zoomLevel"))
             {
-                ZoomLevel = int.Parse(dic["zoomLevel"].ToString());
+                form.GetJLCef().ZoomLevel = int.Parse(dic["zoomLevel"].ToString());
                 form.GetWebInstance().Invoke(new Action(() =>
                 {
-                    form.GetWebInstance().FrameLoadEnd += JLCef_FrameLoadEnd;
+                    form.GetWebInstance().FrameLoadEnd += form.GetJLCef().JLCef_FrameLoadEnd;
                 }));
             }
 

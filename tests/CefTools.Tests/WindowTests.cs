@@ -75,6 +75,26 @@ namespace CefTools.Tests
         }
 
         [Fact]
+        public void ChildrenOpenedTogetherKeepTheirZoomAndPlaceTheirCornerGrips()
+        {
+            string child = app.Page("console.log('zoom child ' + JLCef.getCurFormID());").Replace("\\", "/");
+            List<string> lines = app.Run("console.log('pair ' + JLCef.newWindow('" + child + "', {zoomLevel: 125, isNoneBorderStyle: true}) + ' ' + JLCef.newGoBackWindow('" + child + "', {zoomLevel: 200, isNoneBorderStyle: true})); console.log('done');");
+            int[] ids = lines.First(l => l.StartsWith("pair ")).Substring(5).Split(' ').Select(int.Parse).ToArray();
+            foreach (int id in ids) app.Output.WaitFor(0, l => l == "zoom child " + id);
+            PopupForm a = (PopupForm)CefTools.Form.ChildrenForms[ids[0]];
+            GoBackForm b = (GoBackForm)CefTools.Form.ChildrenForms[ids[1]];
+            Assert.Equal(Math.Log(1.25, 1.2), OnUi(() => a.GetWebInstance().ZoomLevel), 6);
+            Assert.Equal(Math.Log(2, 1.2), OnUi(() => b.GetWebInstance().ZoomLevel), 6);
+            Func<System.Windows.Forms.Form, string> corners = f => OnUi(() => string.Join(" ", new[] { "ctrlCornerLT", "ctrlCornerRT", "ctrlCornerLB", "ctrlCornerRB" }.Select(n => Field<Label>(f, n).Location)));
+            app.Main.Invoke(new Action(() => { a.Size = new Size(420, 330); b.Size = new Size(500, 400); }));
+            Size panel = OnUi(() => Field<Panel>(b, "panel2").Size);
+            Assert.Equal("{X=0,Y=0} {X=410,Y=0} {X=0,Y=320} {X=410,Y=320}", corners(a));
+            Assert.Equal(string.Format("{{X=0,Y=0}} {{X={0},Y=0}} {{X=0,Y={1}}} {{X={0},Y={1}}}", panel.Width - 10, panel.Height - 10), corners(b));
+            Close(ids[0]);
+            Close(ids[1]);
+        }
+
+        [Fact]
         public void WindowOpenMakesAPopupChild()
         {
             string popup = app.Page("console.log('popup ' + JLCef.getCurFormID());");
