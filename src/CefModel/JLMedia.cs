@@ -190,7 +190,7 @@ namespace CefTools.CefModel
         private void AudioOutEvent_PlaybackStopped(object sender, StoppedEventArgs e)
         {
             Console.WriteLine("stop..");
-            audioOutEvent.Dispose();
+            ((IWavePlayer)sender).Dispose();
             if (onEnded != null)
             {
                 if (onEnded.CanExecute && !onEnded.IsDisposed)

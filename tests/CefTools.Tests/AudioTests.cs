@@ -61,6 +61,24 @@ JLMedia.testAudio({fromFile: '" + mp3 + @"', fromType: 'mp3'}, function (r) { co
         }
 
         [Fact]
+        public void ASecondTestAudioWhileOnePlaysIsPlayedToItsEnd()
+        {
+            string first = Make("long.mp3", "-af apad=whole_dur=6 -ar 16000 -ac 1"), second = Make("second.mp3", "-ar 16000 -ac 1");
+            string played = Path.Combine(app.Dir, "second.pcm");
+            app.Run(@"
+var ended = 0;
+JLMedia.bindEnded(function (e) { console.log('ended ' + e); if (++ended == 2) console.log('done'); });
+JLMedia.testAudio({fromFile: '" + first + @"', fromType: 'mp3'}, function (r) { console.log('first ' + r); });", "first true");
+            Thread.Sleep(500);
+            int from = app.Output.Count;
+            Environment.SetEnvironmentVariable("WINMM_OUT", played);
+            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync("JLMedia.testAudio({fromFile: '" + second + "', fromType: 'mp3'}, function (r) {});")));
+            app.Output.WaitFor(from, l => l == "done");
+            Environment.SetEnvironmentVariable("WINMM_OUT", null);
+            Assert.True(new FileInfo(played).Length >= 16000 * 4, "the second recording reached the device");
+        }
+
+        [Fact]
         public void PlayAudioWavCallsBackWhenPlayed()
         {
             string wav = Make("play.wav", "-ar 8000 -ac 1");
