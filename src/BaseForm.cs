@@ -137,13 +137,17 @@ namespace CefTools
             initBaseStyle();
         }
 
-        // 四个角的拖动块放到 size 的四个角上，与 Form_Resize 的放法相同
+        // 四个角的拖动块放到 size 的四个角上（Form、PopupForm 与 GoBackForm 共用）
         internal static void placeCornerCtrls(Size size, Control lt, Control rt, Control lb, Control rb)
         {
             int Length = 10;
+            //上部
             lt.Location = new Point(0, 0);
+            //右上
             rt.Location = new Point(size.Width - Length, 0);
+            //下部
             lb.Location = new Point(0, size.Height - Length);
+            //右下
             rb.Location = new Point(size.Width - Length, size.Height - Length);
         }
 

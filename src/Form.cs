@@ -542,16 +542,7 @@ namespace CefTools
         private void Form_Resize(object sender, EventArgs e)
         {
             Console.WriteLine("Form_Resize------------->");
-            int Length = 10;
-            Size size = this.Size;
-            //下部
-            this.ctrlCornerLB.Location = new Point(0, size.Height - Length);
-            //上部
-            this.ctrlCornerLT.Location = new Point(0, 0);
-            //右下
-            this.ctrlCornerRB.Location = new Point(size.Width - Length, size.Height - Length);
-            //右上
-            this.ctrlCornerRT.Location = new Point(size.Width - Length, 0);
+            placeCornerCtrls(this.Size, this.ctrlCornerLT, this.ctrlCornerRT, this.ctrlCornerLB, this.ctrlCornerRB);
         }
 
         /// <summary>
