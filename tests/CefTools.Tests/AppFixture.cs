@@ -102,6 +102,14 @@ namespace CefTools.Tests
             return Output.WaitFor(from, l => l == until).ToList();
         }
 
+        /// <summary>
+        /// Runs code in the main window's page without waiting for it.
+        /// </summary>
+        public void Exec(string code)
+        {
+            Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync(code)));
+        }
+
         public void Dispose()
         {
             // The UI thread ends with the main window; one left waiting for X events can hold up the runner's unload.

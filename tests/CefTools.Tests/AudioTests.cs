@@ -72,7 +72,7 @@ JLMedia.testAudio({fromFile: '" + first + @"', fromType: 'mp3'}, function (r) { 
             Thread.Sleep(500);
             int from = app.Output.Count;
             Environment.SetEnvironmentVariable("WINMM_OUT", played);
-            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync("JLMedia.testAudio({fromFile: '" + second + "', fromType: 'mp3'}, function (r) {});")));
+            app.Exec("JLMedia.testAudio({fromFile: '" + second + "', fromType: 'mp3'}, function (r) {});");
             app.Output.WaitFor(from, l => l == "done");
             Environment.SetEnvironmentVariable("WINMM_OUT", null);
             Assert.True(new FileInfo(played).Length >= 16000 * 4, "the second recording reached the device");

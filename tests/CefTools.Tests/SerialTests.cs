@@ -66,11 +66,6 @@ namespace CefTools.Tests
             this.app = app;
         }
 
-        private void Exec(string code)
-        {
-            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync(code)));
-        }
-
         private List<string> Open(PtyPair pair, string more = "")
         {
             return app.Run(@"
@@ -112,18 +107,18 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
                 int from = app.Output.Count;
                 pair.Write(0x77, 0xC3, 0xA9);
                 app.Output.WaitFor(from, l => l == "recv \"wé\"");
-                Exec("JLSerialPort.setReceiveFormat('Hex')");
+                app.Exec("JLSerialPort.setReceiveFormat('Hex')");
                 Thread.Sleep(200);
                 from = app.Output.Count;
                 pair.Write(1, 2, 0xAB);
                 app.Output.WaitFor(from, l => l == "recv \"01-02-AB\"");
-                Exec("JLSerialPort.setIsProcessRecvData(false)");
+                app.Exec("JLSerialPort.setIsProcessRecvData(false)");
                 Thread.Sleep(200);
                 from = app.Output.Count;
                 pair.Write(7, 8);
                 app.Output.WaitFor(from, l => l == "recv [7,8]");
                 from = app.Output.Count;
-                Exec("console.log('close ' + JLSerialPort.closeSerialPort().msg + ' ' + JLSerialPort.getSerialPortIsOpen())");
+                app.Exec("console.log('close ' + JLSerialPort.closeSerialPort().msg + ' ' + JLSerialPort.getSerialPortIsOpen())");
                 app.Output.WaitFor(from, l => l == "close 关闭" + pair.Port + "端口成功 false");
             }
         }
@@ -136,7 +131,7 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
                 Open(pair, "JLSerialPort.setSendLoopInterval(150); console.log('loop ' + JLSerialPort.sendMsgLoop('ping').code);");
                 Assert.Equal("pingpingping", System.Text.Encoding.ASCII.GetString(pair.Read(12)));
                 int from = app.Output.Count;
-                Exec("console.log('stop ' + JLSerialPort.stopLoopSend().code); JLSerialPort.closeSerialPort(); console.log('stopped');");
+                app.Exec("console.log('stop ' + JLSerialPort.stopLoopSend().code); JLSerialPort.closeSerialPort(); console.log('stopped');");
                 app.Output.WaitFor(from, l => l == "stopped");
             }
         }
@@ -158,7 +153,7 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
                 app.Output.WaitFor(from, l => l.StartsWith("recv "));
                 Thread.Sleep(500);
                 Assert.Contains(Directory.GetFiles(app.Dir, "serial*.log"), f => f != log && File.ReadAllText(f).StartsWith("abc"));
-                Exec("JLSerialPort.disableLogFile(); JLSerialPort.closeSerialPort();");
+                app.Exec("JLSerialPort.disableLogFile(); JLSerialPort.closeSerialPort();");
             }
         }
 
@@ -175,7 +170,7 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
                 for (int i = 0; i < 300; i += 3) { pair.Write(System.Text.Encoding.ASCII.GetBytes(expected.Substring(i * 9, 27))); Thread.Sleep(1); }
                 Assert.Contains("all " + expected.Replace("\n", "|"), app.Output.WaitFor(from, l => l.StartsWith("all ")));
                 Assert.Equal(expected, File.ReadAllText(log));
-                Exec("JLSerialPort.disableLogFile(); JLSerialPort.closeSerialPort();");
+                app.Exec("JLSerialPort.disableLogFile(); JLSerialPort.closeSerialPort();");
             }
         }
 
@@ -188,7 +183,7 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
                 int from = app.Output.Count;
                 pair.Dispose();
                 app.Output.WaitFor(from, l => l.StartsWith("error 接收错误："));
-                Exec("try { JLSerialPort.sendMsg('x'); } catch (e) { console.log('send failed ' + e.message); } JLSerialPort.closeSerialPort();");
+                app.Exec("try { JLSerialPort.sendMsg('x'); } catch (e) { console.log('send failed ' + e.message); } JLSerialPort.closeSerialPort();");
                 app.Output.WaitFor(from, l => l.StartsWith("send failed "));
             }
         }

@@ -148,17 +148,17 @@ JLCef.runChildrenCode(" + id + @", ""JLCef.setWindowPos(20, 30); JLCef.setWindow
             string second = app.Page("console.log('second page'); console.log('done');");
             app.Run("console.log('first page'); console.log('done');");
             int from = app.Output.Count;
-            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync("JLCef.loadUrlWindow('" + second.Replace("\\", "/") + "')")));
+            app.Exec("JLCef.loadUrlWindow('" + second.Replace("\\", "/") + "')");
             app.Output.WaitFor(from, l => l == "second page");
             Assert.Equal(second, CefTools.Form.ParentWeb.Address);
             from = app.Output.Count;
-            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync("JLCef.back()")));
+            app.Exec("JLCef.back()");
             app.Output.WaitFor(from, l => l == "first page");
             from = app.Output.Count;
-            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync("JLCef.forward()")));
+            app.Exec("JLCef.forward()");
             app.Output.WaitFor(from, l => l == "second page");
             from = app.Output.Count;
-            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync("JLCef.refreshWindow(true)")));
+            app.Exec("JLCef.refreshWindow(true)");
             app.Output.WaitFor(from, l => l == "second page");
         }
 
@@ -258,7 +258,7 @@ console.log('done');");
         public void CustomSchemeRefusesAPathThatDoesNotExist()
         {
             int from = app.Output.Count;
-            app.Main.Invoke(new Action(() => CefTools.Form.ParentWeb.ExecuteScriptAsync("JLCef.loadUrlWindow('local://c/no/such/page.html')")));
+            app.Exec("JLCef.loadUrlWindow('local://c/no/such/page.html')");
             app.Output.WaitFor(from, l => l == "Failed to load local://c/no/such/page.html");
         }
     }
