@@ -775,6 +775,7 @@ namespace CefTools.CefModel
                 {
                     text.Write("");
                 }
+                curLogFileSize = 0;
             }
             return JLResponse.newInstance(0, "日志路径" + filePath + "设置成功");
         }

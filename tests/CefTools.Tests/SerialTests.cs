@@ -153,6 +153,19 @@ console.log('send ' + JLSerialPort.sendMsg([65, 66]).code + ' ' + JLSerialPort.g
                 app.Output.WaitFor(from, l => l.StartsWith("recv "));
                 Thread.Sleep(500);
                 Assert.Contains(Directory.GetFiles(app.Dir, "serial*.log"), f => f != log && File.ReadAllText(f).StartsWith("abc"));
+                from = app.Output.Count;
+                pair.Write(System.Text.Encoding.ASCII.GetBytes("xy"));
+                app.Output.WaitFor(from, l => l == "recv \"xy\"");
+                string moved = Path.Combine(app.Dir, "moved.log");
+                app.Exec("JLSerialPort.setLogFilePath('" + moved + "');");
+                Thread.Sleep(300);
+                from = app.Output.Count;
+                pair.Write(System.Text.Encoding.ASCII.GetBytes("1234567"));
+                app.Output.WaitFor(from, l => l.StartsWith("recv "));
+                Thread.Sleep(500);
+                Assert.Equal("xy", File.ReadAllText(log));
+                Assert.Equal(new[] { moved }, Directory.GetFiles(app.Dir, "moved*.log"));
+                Assert.Equal("1234567", File.ReadAllText(moved));
                 app.Exec("JLSerialPort.disableLogFile(); JLSerialPort.closeSerialPort();");
             }
         }
