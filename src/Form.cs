@@ -561,13 +561,16 @@ namespace CefTools
                     // 创建定时器
                     Form.closeTimer = new System.Timers.Timer(10) { AutoReset = false };
 
-                    // The Elapsed handler runs on a thread-pool thread, not the UI thread. It also
-                    // runs outside the lock taken above.
+                    // The Elapsed handler runs on a thread-pool thread, not the UI thread; it takes
+                    // the same lock to drop the timer.
                     Form.closeTimer.Elapsed += (object o, ElapsedEventArgs eventArgs) =>
                     {
-                        Form.closeTimer.Stop();
-                        Form.closeTimer.Close();
-                        Form.closeTimer = null;
+                        lock (this.lockObject)
+                        {
+                            Form.closeTimer.Stop();
+                            Form.closeTimer.Close();
+                            Form.closeTimer = null;
+                        }
                         // If more than one request arrived in the window, the page's closing
                         // handlers run through formClosing. A single request uses whichever
                         // delegate was stored last. The counter is reset only after the callback

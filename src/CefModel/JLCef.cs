@@ -119,55 +119,69 @@ namespace CefTools.CefModel
         {
             Task.Factory.StartNew(async () =>
             {
-                if (path == null || path == "")
+                try
                 {
-                    path = ".";
+                    if (path == null || path == "")
+                    {
+                        path = ".";
+                    }
+
+                    DirectoryInfo folder = new DirectoryInfo(path);
+
+                    if (!folder.Exists)
+                    {
+                        await callback.ExecuteAsync(false);
+                        return;
+                    }
+
+                    FileInfo[] files = folder.GetFiles();
+
+                    List<string> names = new List<string>();
+                    for (int i = 0; i < files.Length; i++)
+                    {
+                        names.Add(files[i].Name);
+                    }
+
+                    await callback.ExecuteAsync(names);
                 }
-
-                DirectoryInfo folder = new DirectoryInfo(path);
-
-                if (!folder.Exists)
+                catch (Exception e)
                 {
-                    await callback.ExecuteAsync(false);
-                    return;
+                    await callback.ExecuteAsync(JLResponse.newInstance(-1, e.Message));
                 }
-
-                FileInfo[] files = folder.GetFiles();
-
-                List<string> names = new List<string>();
-                for (int i = 0; i < files.Length; i++)
-                {
-                    names.Add(files[i].Name);
-                }
-
-                await callback.ExecuteAsync(names);
             });
         }
         public void getDirectoryList(string path, IJavascriptCallback callback)
         {
             Task.Factory.StartNew(async () =>
             {
-                if (path == null || path == "")
+                try
                 {
-                    path = ".";
-                }
-                DirectoryInfo folder = new DirectoryInfo(path);
+                    if (path == null || path == "")
+                    {
+                        path = ".";
+                    }
+                    DirectoryInfo folder = new DirectoryInfo(path);
 
-                if (!folder.Exists)
+                    if (!folder.Exists)
+                    {
+                        await callback.ExecuteAsync(false);
+                        return;
+                    }
+
+                    DirectoryInfo[] directories = folder.GetDirectories();
+
+                    List<string> names = new List<string>();
+                    for (int i = 0; i < directories.Length; i++)
+                    {
+                        names.Add(directories[i].Name);
+                    }
+
+                    await callback.ExecuteAsync(names);
+                }
+                catch (Exception e)
                 {
-                    await callback.ExecuteAsync(false);
-                    return;
+                    await callback.ExecuteAsync(JLResponse.newInstance(-1, e.Message));
                 }
-
-                DirectoryInfo[] directories = folder.GetDirectories();
-
-                List<string> names = new List<string>();
-                for (int i = 0; i < directories.Length; i++)
-                {
-                    names.Add(directories[i].Name);
-                }
-
-                await callback.ExecuteAsync(names);
 
             });
         }
@@ -315,8 +329,8 @@ namespace CefTools.CefModel
                         await callback.ExecuteAsync(false);
                         return;
                     }
-                    FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    StreamReader sr = new StreamReader(fs, System.Text.Encoding.UTF8);
+                    using FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    using StreamReader sr = new StreamReader(fs, System.Text.Encoding.UTF8);
 
                     String data = sr.ReadToEnd().ToString();
                     sr.Close();
@@ -343,11 +357,11 @@ namespace CefTools.CefModel
                 try
                 {
                     FileInfo file_info = new FileInfo(filepath);
-                    FileStream fs = new FileStream(filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    using FileStream fs = new FileStream(filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
 
                     //不带BOM的UTF-8格式
                     UTF8Encoding encoding = new UTF8Encoding(false);
-                    StreamWriter sw = new StreamWriter(fs, encoding);
+                    using StreamWriter sw = new StreamWriter(fs, encoding);
 
                     sw.Write(data);
                     sw.Flush();
@@ -459,15 +473,15 @@ namespace CefTools.CefModel
                     FileInfo file_info = new FileInfo(filepath);
 
 
+                    string[] buffString = bytesString.Split(' ');
+                    byte[] buffByte = new byte[buffString.Length];
+                    for (int i = 0; i < buffString.Length; i++)
+                    {
+                        buffByte[i] = Convert.ToByte(buffString[i], 16);
+                    }
+
                     using (FileStream fs = new FileStream(filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                     {
-                        string[] buffString = bytesString.Split(' ');
-                        byte[] buffByte = new byte[buffString.Length];
-                        for (int i = 0; i < buffString.Length; i++)
-                        {
-                            buffByte[i] = Convert.ToByte(buffString[i], 16);
-                        }
-
                         fs.Write(buffByte, 0, buffByte.Length);
                         fs.Flush();
                         await callback.ExecuteAsync(true);
@@ -543,7 +557,7 @@ namespace CefTools.CefModel
                         {
                             string filePath = fileDialog.FileName;
                             FileInfo file_info = new FileInfo(filePath);
-                            FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                            using FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
                             fs.Write(bytes, 0, bytes.Length);
                             fs.Close();
                             resp = JLResponse.newInstance(0, "保存成功");
@@ -907,10 +921,11 @@ namespace CefTools.CefModel
         public int[] getChildFormIds()
         {
             ConcurrentDictionary<int, System.Windows.Forms.Form> dic = Form.ChildrenForms;
-            int[] ids = new int[dic.Keys.Count];
+            ICollection<int> keys = dic.Keys;
+            int[] ids = new int[keys.Count];
             for(int i = 0;i < ids.Length; i++)
             {
-                ids[i] = dic.Keys.ElementAt(i);
+                ids[i] = keys.ElementAt(i);
             }
             return ids;
         }

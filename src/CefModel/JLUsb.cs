@@ -75,13 +75,16 @@ namespace CefTools.CefModel
 
         public JLResponse closeDevice(long ptrAddress)
         {
-            hook = IntPtr.Zero;
             lock (openHandles)
             {
                 if (!openHandles.Remove(ptrAddress))
                 {
                     return JLResponse.newInstance(-1, "device is not open: " + ptrAddress);
                 }
+            }
+            if (hook.ToInt64() == ptrAddress)
+            {
+                hook = IntPtr.Zero;
             }
             var ptr = new IntPtr(ptrAddress);
             JL_closeDevice(ptr);
@@ -104,7 +107,7 @@ namespace CefTools.CefModel
                 return JLResponse.newInstance(-1, "read msc name failed:" + n);
             }
 
-            var name = Encoding.UTF8.GetString(buffer);
+            var name = Encoding.UTF8.GetString(buffer).TrimEnd('\0');
 
             var r= JLResponse.newInstance(0, "");
             r.data = name;
@@ -183,9 +186,9 @@ namespace CefTools.CefModel
             return JLResponse.newInstance(0, buffer);
         }
 
-        public int getCurrentPtr()
+        public long getCurrentPtr()
         {
-            return hook.ToInt32();
+            return hook.ToInt64();
         }
 
         public string[] listDevices()

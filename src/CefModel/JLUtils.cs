@@ -62,10 +62,10 @@ namespace CefTools.CefModel
             {
                 try
                 {
-                    System.IO.FileStream fs = new System.IO.FileStream(tempFile, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+                    using System.IO.FileStream fs = new System.IO.FileStream(tempFile, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
 
                     System.Net.HttpWebRequest webRequest = System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest;
-                    System.Net.HttpWebResponse httpResponse = webRequest.GetResponse() as System.Net.HttpWebResponse;
+                    using System.Net.HttpWebResponse httpResponse = webRequest.GetResponse() as System.Net.HttpWebResponse;
                     System.IO.Stream stream = httpResponse.GetResponseStream();
                     long totalLength = httpResponse.ContentLength;
 
@@ -90,6 +90,7 @@ namespace CefTools.CefModel
                     fs.Close();
                     stream.Close();
 
+                    System.IO.File.Delete(path);
                     System.IO.File.Move(tempFile, path);
 
                     callback.ExecuteAsync(JLResponse.newInstance(0, "progress", curPosition));
@@ -375,7 +376,7 @@ namespace CefTools.CefModel
 
             Uri relD = curD.MakeRelativeUri(destD);
 
-            return relD.ToString().Replace("/", "\\");
+            return Uri.UnescapeDataString(relD.ToString()).Replace("/", "\\");
         }
 
         /// <summary>

@@ -81,12 +81,14 @@ JLCef.readFile('', function (a) {
 JLCef.writeBinFile('" + f + @"', [1, 2, 255], function (w) {
   JLCef.readBinFile('" + f + @"', function (h) {
     JLCef.writeBinFileByString('" + f + @"', '0A 0B', function (s) {
-      JLCef.readBinFile('" + f + @"', function (h2) { console.log('hex ' + h + ' | ' + h2); console.log('done'); });
+      JLCef.writeBinFileByString('" + f + @"', '0C ', function (bad) {
+        JLCef.readBinFile('" + f + @"', function (h2) { console.log('hex ' + h + ' | ' + h2 + ' ' + bad.code); console.log('done'); });
+      });
     });
   });
 });");
             Assert.Equal(new byte[] { 0x0A, 0x0B }, File.ReadAllBytes(f));
-            Assert.Contains("hex 01 02 FF | 0A 0B", lines);
+            Assert.Contains("hex 01 02 FF | 0A 0B -1", lines);
         }
 
         [Fact]

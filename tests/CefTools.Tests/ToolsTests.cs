@@ -154,6 +154,7 @@ console.log('done');");
                 context.Response.Close();
             }, null);
             string target = Path.Combine(app.Dir, "downloaded.bin");
+            File.WriteAllText(target, "an older download");
             try
             {
                 List<string> lines = app.Run(@"
@@ -227,14 +228,14 @@ JLUtils.zipFiles(zip, step('zip', function () {
             List<string> lines = app.Run(@"
 var t = JSON.parse(JLUtils.getDirectoryTreeInfo('" + tree + @"').data);
 console.log('tree ' + t.name + '/' + t.children[0].name + '/' + t.children[0].children[0].name + ' ' + t.children[0].children[0].isFile + ' ' + JLUtils.getDirectoryTreeInfo('" + tree + @"/none').msg);
-console.log('relative ' + JLUtils.getRelativePath(JLCef.getSystemPath() + '/example/index.html'));
+console.log('relative ' + JLUtils.getRelativePath(JLCef.getSystemPath() + '/example/index.html') + ' ' + JLUtils.getRelativePath(JLCef.getSystemPath() + '/my pages/a b.html'));
 JLUtils.getClipBoardText('text', function (c) {
   JLUtils.clearClipBoard(function (x) {
     JLUtils.getClipBoardText('text', function (c2) { console.log('clip ' + c + '|' + c2 + '|'); console.log('done'); });
   });
 });");
             Assert.Contains("tree tree/d/f.txt true 文件夹不存在", lines);
-            Assert.Contains("relative example\\index.html", lines);
+            Assert.Contains("relative example\\index.html my pages\\a b.html", lines);
             Assert.Contains("clip clip text||", lines);
         }
 

@@ -28,7 +28,7 @@ console.log('devices ' + JSON.stringify(JLUsb.listDevices()) + ' ' + (JLUsb.getC
 console.log('write ' + JLUsb.writeData(h, cmd, data).code);
 var r = JLUsb.readData(h, cmd, 512);
 console.log('read ' + r.code + ' ' + (JSON.stringify(r.data) == JSON.stringify(data)) + ' ' + JLUsb.readData(h, [0x28, 0, 0, 0, 0, 4], 16).data[0]);
-console.log('name ' + JLUsb.getDevName(h).data.replace(/\0/g, ''));
+console.log('name ' + JLUsb.getDevName(h).data);
 console.log('close ' + JSON.stringify(JLUsb.closeDevice(h).data) + ' ' + JLUsb.readData(h, cmd, 16).msg + ' ' + (JLUsb.closeDevice(h).msg == 'device is not open: ' + h));
 console.log('done');");
             Assert.Contains("write 0", lines);
