@@ -262,12 +262,13 @@ namespace CefTools.CefModel
                 {
                     audioOutEvent.Dispose();
                 }
-                // The reader is not disposed here and stays open while the device plays it, which
-                // keeps the WAV file locked until then.
+                // The reader stays open while the device plays it, which keeps the WAV file locked
+                // until the playback stops.
                 var file = new AudioFileReader(filename);
                 
                 audioOutEvent = new WaveOutEvent();
                 audioOutEvent.PlaybackStopped += AudioOutEvent_PlaybackStopped;
+                audioOutEvent.PlaybackStopped += (object sender, StoppedEventArgs e) => file.Dispose();
                 audioOutEvent.Init(file);
                 audioOutEvent.Play();
                 return true;
@@ -358,10 +359,11 @@ namespace CefTools.CefModel
                 p.StartInfo = info;
                 p.Start();
                 p.WaitForExit();
-                // BufferedWaveProvider holds five seconds by default and throws when full, so
-                // longer decodes fail here unless the buffer length is raised.
+                // BufferedWaveProvider holds five seconds by default and throws when full, so the
+                // buffer is made as long as the decoded file.
                 BufferedWaveProvider buffer = new BufferedWaveProvider(new WaveFormat(sample, channel));
-                FileStream fs = new FileStream(TMP_DECODE, FileMode.Open);
+                using FileStream fs = new FileStream(TMP_DECODE, FileMode.Open);
+                buffer.BufferLength = (int)fs.Length;
                 byte[] bytes = new byte[16384];
                 int read = fs.Read(bytes, 0, bytes.Length);
                 while (read > 0)
@@ -474,12 +476,12 @@ namespace CefTools.CefModel
         }
 
         /// <summary>
-        /// Blocks the calling thread until the tool exits; the exit code and output are ignored, so
-        /// a failed conversion looks like success.
+        /// Blocks the calling thread until the tool exits; a tool that fails (exit code other than
+        /// 0) throws, so the page gets the error path. Its output is ignored.
         /// </summary>
         void runProcess(string filename,string args)
         {
-            Process p = new Process();
+            using Process p = new Process();
             ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = filename;
             info.Arguments = args;
@@ -488,6 +490,10 @@ namespace CefTools.CefModel
             p.StartInfo = info;
             p.Start();
             p.WaitForExit();
+            if (p.ExitCode != 0)
+            {
+                throw new Exception("转换失败: " + Path.GetFileName(filename) + " 退出码 " + p.ExitCode);
+            }
         }
     }
 }

@@ -2,6 +2,7 @@ using CefSharp;
 using CefSharp.WinForms;
 using NAudio.Wave;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -20,8 +21,8 @@ namespace CefTools.CefModel
         private IJavascriptCallback errorFunctionName;
         private IJavascriptCallback warningFunctionName;
         private IJavascriptCallback outputFunctionName;
-        private Dictionary<Process, ProcessTimeout> processTimeouts = new Dictionary<Process, ProcessTimeout>();
-        private Dictionary<int, Process> shells = new Dictionary<int, Process>();
+        private ConcurrentDictionary<Process, ProcessTimeout> processTimeouts = new ConcurrentDictionary<Process, ProcessTimeout>();
+        private ConcurrentDictionary<int, Process> shells = new ConcurrentDictionary<int, Process>();
         public JLProcess(ChromiumWebBrowser web)
         {
             this.web = web;
@@ -81,45 +82,51 @@ namespace CefTools.CefModel
             Directory.GetCurrentDirectory();
             Task.Factory.StartNew(async () =>
             {
-                Process process = new Process();
-                process.StartInfo.FileName = execute;
-                process.StartInfo.Arguments = args;
-                process.StartInfo.UseShellExecute = false;
-                process.StartInfo.CreateNoWindow = true;  //不创建进程窗口
-                process.StartInfo.RedirectStandardOutput = true;//重定向标准输出  
-                process.StartInfo.RedirectStandardError = true; //重定向错误输出  
-                process.StartInfo.RedirectStandardInput = true; //接受来自调用程序的输入信息  
-                process.StartInfo.StandardOutputEncoding = encoding; //设置标准输出的编码  
-                process.StartInfo.StandardErrorEncoding = encoding; //设置标准错误输出的编码  
-                process.EnableRaisingEvents = true;
-                process.StartInfo.WorkingDirectory = workspace;
-                Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
-                process.Start();
-                Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
-                int processId = process.Id;
-                Form.RunningProcesses.TryAdd(processId, process);
-                callback.ExecuteAsync(JLResponse.newInstance(0, "procId", process.Id));
-                if (cmdList.Count>0)
+                try
                 {
-                    for (int i = 0; i < cmdList.Count; i++)
+                    Process process = new Process();
+                    process.StartInfo.FileName = execute;
+                    process.StartInfo.Arguments = args;
+                    process.StartInfo.UseShellExecute = false;
+                    process.StartInfo.CreateNoWindow = true;  //不创建进程窗口
+                    process.StartInfo.RedirectStandardOutput = true;//重定向标准输出  
+                    process.StartInfo.RedirectStandardError = true; //重定向错误输出  
+                    process.StartInfo.RedirectStandardInput = true; //接受来自调用程序的输入信息  
+                    process.StartInfo.StandardOutputEncoding = encoding; //设置标准输出的编码  
+                    process.StartInfo.StandardErrorEncoding = encoding; //设置标准错误输出的编码  
+                    process.EnableRaisingEvents = true;
+                    process.StartInfo.WorkingDirectory = workspace;
+                    process.OutputDataReceived += Process_OutputDataReceived;
+                    process.ErrorDataReceived += Process_ErrorDataReceived;
+                    process.Exited += Process_Exited;
+                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
+                    process.Start();
+                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
+                    int processId = process.Id;
+                    Form.RunningProcesses.TryAdd(processId, process);
+                    callback.ExecuteAsync(JLResponse.newInstance(0, "procId", process.Id));
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                    if (cmdList.Count>0)
                     {
-                        if (cmdList.Count > i && !string.IsNullOrEmpty(cmdList[i]))
+                        for (int i = 0; i < cmdList.Count; i++)
                         {
-                            process.StandardInput.WriteLine(cmdList[i]);
+                            if (cmdList.Count > i && !string.IsNullOrEmpty(cmdList[i]))
+                            {
+                                process.StandardInput.WriteLine(cmdList[i]);
+                            }
                         }
                     }
+                    process.StandardInput.WriteLine(cmd);
+                    process.StandardInput.WriteLine("exit");
+
+                    await callback.ExecuteAsync(true);
                 }
-                process.StandardInput.WriteLine(cmd);
-                process.StandardInput.WriteLine("exit");
-
-                process.OutputDataReceived += Process_OutputDataReceived;
-                process.ErrorDataReceived += Process_ErrorDataReceived;
-                process.Exited += Process_Exited;
-
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-
-                await callback.ExecuteAsync(true);
+                catch (Exception e)
+                {
+                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
+                    await callback.ExecuteAsync(JLResponse.newInstance(0, "exception", e.Message));
+                }
             });
         }
 
@@ -178,11 +185,14 @@ namespace CefTools.CefModel
                 Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
                 process.Start();
                 Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.WaitForExit(timeout);
                 return JLResponse.newInstance(0, "");
             }
             catch (Exception e)
             {
+                Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
                 return JLResponse.newInstance(-1, e.Message);
             }
            
@@ -253,13 +263,6 @@ namespace CefTools.CefModel
                     process.StartInfo.StandardErrorEncoding = encoding; //设置标准错误输出的编码  
                     process.EnableRaisingEvents = true;
                     process.StartInfo.WorkingDirectory = workspace;
-                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
-                    process.Start();
-                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
-                    int processId = process.Id;
-                    Form.RunningProcesses.TryAdd(processId, process);
-                    callback.ExecuteAsync(JLResponse.newInstance(0, "procId", process.Id));
-
                     process.OutputDataReceived += (object s, DataReceivedEventArgs e) =>
                     {
                         if (timeout > 0 && processTimeouts.ContainsKey(process))
@@ -298,18 +301,24 @@ namespace CefTools.CefModel
                     {
                         if (timeout > 0 && processTimeouts.ContainsKey(process)){
                             processTimeouts[process].Timer.Dispose();
-                            processTimeouts.Remove(process);
+                            processTimeouts.TryRemove(process, out _);
                         }
-                        if (Form.RunningProcesses.ContainsKey(processId))
+                        if (Form.RunningProcesses.ContainsKey(process.Id))
                         {
                             Process temp;
-                            Form.RunningProcesses.TryRemove(processId, out temp);
+                            Form.RunningProcesses.TryRemove(process.Id, out temp);
                         }
                         if (callback.CanExecute && !callback.IsDisposed)
                         {
                             callback.ExecuteAsync(JLResponse.newInstance(0, "exited", ""));
                         }
                     };
+                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
+                    process.Start();
+                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
+                    int processId = process.Id;
+                    Form.RunningProcesses.TryAdd(processId, process);
+                    callback.ExecuteAsync(JLResponse.newInstance(0, "procId", process.Id));
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                     if (cmdList.Count > 0)
@@ -327,11 +336,12 @@ namespace CefTools.CefModel
                     if (timeout > 0)
                     {
                         System.Threading.Timer timer = new System.Threading.Timer(timer_Tick, process, 0, 1000);
-                        processTimeouts.Add(process, new ProcessTimeout(timer, timeout));
+                        processTimeouts.TryAdd(process, new ProcessTimeout(timer, timeout));
                     }
                 }
                 catch (Exception error)
                 {
+                    Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
                     if (callback.CanExecute && !callback.IsDisposed)
                     {
                         callback.ExecuteAsync(JLResponse.newInstance(0, "exception", error.Message));
@@ -450,7 +460,7 @@ namespace CefTools.CefModel
                 StopProcess(process.Id);
                 //程序超时
                 processTimeout.Timer.Dispose();
-                processTimeouts.Remove(process);
+                processTimeouts.TryRemove(process, out _);
                 return;
             }
             processTimeout.Timeout--;
@@ -483,7 +493,14 @@ namespace CefTools.CefModel
                    Console.WriteLine(processName.ProcessName);
                     if (processName.ProcessName == "PING" || processName.ProcessName == "ping" || processName.ProcessName == "make")
                     {
-                        processName.Kill();
+                        try
+                        {
+                            processName.Kill();
+                        }
+                        catch (Exception)
+                        {
+                            // One this user may not end is passed over.
+                        }
                     }
                 }
                 Process temp;
@@ -532,7 +549,14 @@ namespace CefTools.CefModel
                     Console.WriteLine(processName.ProcessName);
                     if (processName.ProcessName == "PING" || processName.ProcessName == "ping" || processName.ProcessName == "make")
                     {
-                        processName.Kill();
+                        try
+                        {
+                            processName.Kill();
+                        }
+                        catch (Exception)
+                        {
+                            // One this user may not end is passed over.
+                        }
                     }
                 }
                 Process temp;
@@ -612,9 +636,6 @@ namespace CefTools.CefModel
                      proc.StartInfo.StandardErrorEncoding = encoding; //设置标准错误输出的编码  
                      proc.EnableRaisingEvents = true;
                      proc.StartInfo.WorkingDirectory = workspace;
-                     Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
-                     proc.Start();
-                     Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
                      proc.OutputDataReceived += (object s, DataReceivedEventArgs e) =>
                      {
                          string output = e.Data;
@@ -650,19 +671,23 @@ namespace CefTools.CefModel
                          int procId = proc.Id;
                          if (shells.ContainsKey(procId))
                          {
-                             shells.Remove(procId);
+                             shells.TryRemove(procId, out _);
                          }
                      };
+                     Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
+                     proc.Start();
+                     Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
                      proc.BeginOutputReadLine();
                      proc.BeginErrorReadLine();
 
-                     shells.Add(proc.Id, proc);
+                     shells.TryAdd(proc.Id, proc);
                      callback.ExecuteAsync(JLResponse.newInstance(0, "procId", proc.Id));
 
 
                  }
                  catch (Exception e)
                  {
+                     Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
                      if (callback.CanExecute && !callback.IsDisposed)
                      {
                          callback.ExecuteAsync(JLResponse.newInstance(0, "exception", e.Message));
@@ -727,7 +752,7 @@ namespace CefTools.CefModel
         {
             WAVFormat info = new WAVFormat();
             try {
-                WaveFileReader reader = new WaveFileReader(filename);
+                using WaveFileReader reader = new WaveFileReader(filename);
                 var format = reader.WaveFormat;
                 info.SampleRate = format.SampleRate;
                 info.Channels = format.Channels;

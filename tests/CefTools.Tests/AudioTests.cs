@@ -110,9 +110,10 @@ console.log('play ' + JLProcess.playAudioWav('" + wav + @"', function (r) { cons
             {
                 lines = app.Run(@"
 var n = 0;
-JLMedia.bindError(function (e) { console.log('error ' + e.code + ' ' + e.msg); if (++n == 2) console.log('done'); });
+JLMedia.bindError(function (e) { console.log('error ' + e.code + ' ' + e.msg); if (++n == 3) console.log('done'); });
 JLMedia.formatAudio({fromFile: '" + mp3 + "', fromType: 'mp3', toFile: '" + mp3 + @".x', toType: 'mp3'}, function (r) { console.log('converted ' + r); });
-JLMedia.testAudio({fromFile: '" + mp3 + @"', fromType: 'wts'}, function (r) { console.log('tested ' + r); });");
+JLMedia.testAudio({fromFile: '" + mp3 + @"', fromType: 'wts'}, function (r) { console.log('tested ' + r); });
+JLMedia.formatAudio({fromFile: '" + mp3 + ".none', fromType: 'mp3', toFile: '" + mp3 + @".wav', toType: 'wav'}, function (r) { console.log('converted ' + r); });");
             }
             finally
             {
@@ -120,6 +121,7 @@ JLMedia.testAudio({fromFile: '" + mp3 + @"', fromType: 'wts'}, function (r) { co
             }
             Assert.Contains("error -1 当前格式不支持转换.", lines);
             Assert.Contains("error -1 暂不支持wts文件试听", lines);
+            Assert.Contains("error -1 转换失败: ffmpeg.exe 退出码 1", lines);
             Assert.DoesNotContain(lines, l => l.StartsWith("converted") || l.StartsWith("tested"));
         }
     }

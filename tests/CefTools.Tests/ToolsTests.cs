@@ -29,12 +29,15 @@ namespace CefTools.Tests
         {
             List<string> lines = app.Run(@"
 var seen = 0;
-function mark(line) { console.log(line); if (++seen == 4) console.log('done'); }
+function mark(line) { console.log(line); if (++seen == 5) console.log('done'); }
 JLProcess.bindProcessOutput(function (d) { mark('out ' + d); });
 JLProcess.bindProcessError(function (d) { mark('err ' + d); });
 JLProcess.bindProcessWarning(function (d) { mark('warn ' + d); });
 JLProcess.bindProcessExited(function (d) { mark('exited ' + d); });
 console.log('codepage ' + JLProcess.getCodePage() + ' ' + JLProcess.startProcessSync({execute: '/bin/true'}).code);
+var t0 = Date.now(), big = JLProcess.startProcessSync({execute: '/bin/sh', args: '-c ""head -c 200000 /dev/zero""', timeout: 20000});
+console.log('sync ' + big.code + ' ' + (Date.now() - t0 < 5000));
+JLProcess.startProcess({execute: '/no/such/tool'}, function (r) { mark('missing ' + r.type); });
 JLProcess.startProcess({execute: '/bin/sh', cmdList: ['echo hi'], cmd: 'echo oops 1>&2; echo warning: low 1>&2'}, function (r) { console.log('started ' + JSON.stringify(r.type || r)); });");
             Assert.Contains("codepage 65001 0", lines);
             Assert.Contains("started \"procId\"", lines);
@@ -42,6 +45,8 @@ JLProcess.startProcess({execute: '/bin/sh', cmdList: ['echo hi'], cmd: 'echo oop
             Assert.Contains("err oops", lines);
             Assert.Contains("warn warning: low", lines);
             Assert.Contains("exited true", lines);
+            Assert.Contains("sync 0 true", lines);
+            Assert.Contains("missing exception", lines);
         }
 
         [Fact]
