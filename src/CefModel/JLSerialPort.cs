@@ -70,13 +70,13 @@ namespace CefTools.CefModel
             if (!serialPort.IsOpen)
             {
                 timer.Enabled = false;
-                JLResponse.newInstance(-1, serialPortConfig.PortName + "端口未打开，发送失败");
+                errorFunctionName?.ExecuteAsync(serialPortConfig.PortName + "端口未打开，发送失败");
                 return;
             }
             if ((isStringMsg && sendMsgStr.Length <= 0) || (!isStringMsg && sendMsgByteArray.Length == 0))
             {
                 timer.Enabled = false;
-                JLResponse.newInstance(-1, "定时发送的数据为空，发送失败，请检查发送数据的格式是否与发送数据保存一致，且发送数据不能为空。");
+                errorFunctionName?.ExecuteAsync("定时发送的数据为空，发送失败，请检查发送数据的格式是否与发送数据保存一致，且发送数据不能为空。");
                 return;
             }
             if (isStringMsg)
@@ -481,6 +481,10 @@ namespace CefTools.CefModel
         public JLResponse setSendFormat(string sendType)
         {
             var sendFormatInt = Array.IndexOf(SerialFormatList, sendType);
+            if (sendFormatInt < 0)
+            {
+                return JLResponse.newInstance(-1, "发送数据格式不存在：" + sendType);
+            }
             sendFormat = (SerialFormat)sendFormatInt;
             return JLResponse.newInstance(0, "发送数据格式设置成功");
         }
@@ -502,6 +506,10 @@ namespace CefTools.CefModel
         public JLResponse setReceiveFormat(string receiveType)
         {
             var receiveFormatInt = Array.IndexOf(SerialFormatList, receiveType);
+            if (receiveFormatInt < 0)
+            {
+                return JLResponse.newInstance(-1, "接收数据格式不存在：" + receiveType);
+            }
             receiveFormat = (SerialFormat)receiveFormatInt;
             return JLResponse.newInstance(0, "接收数据格式设置成功");
         }
@@ -844,11 +852,11 @@ namespace CefTools.CefModel
             string copyPath;
             if (index < 0)
             {
-                copyPath = logPath + newTime.ToString("yyyy-MM-dd HH-mm-ss-ms");
+                copyPath = logPath + newTime.ToString("yyyy-MM-dd HH-mm-ss-fff");
             }
             else
             {
-                copyPath = logPath.Substring(0, index) + newTime.ToString("yyyy-MM-dd HH-mm-ss-ms") + logPath.Substring(index);
+                copyPath = logPath.Substring(0, index) + newTime.ToString("yyyy-MM-dd HH-mm-ss-fff") + logPath.Substring(index);
             }
             File.Copy(logPath, copyPath, true);
             using (var text = new StreamWriter(logPath, false))
@@ -862,7 +870,7 @@ namespace CefTools.CefModel
             Task.Factory.StartNew(() =>
             {
                 var nowTime = DateTime.Now;
-                string fileName = $"串口错误日志{nowTime:yyyy-MM-dd hh}.txt";
+                string fileName = $"串口错误日志{nowTime:yyyy-MM-dd HH}.txt";
                 using (var text = new StreamWriter(Path.Combine(Form.CACHE_PATH, fileName), true))
                 {
                     text.Write($"{nowTime:yyyy-MM-dd HH-mm-ss-ms}：{error}{Environment.NewLine}");

@@ -133,7 +133,7 @@ namespace CefTools.SerialPortHelper
 			}
 			catch (Exception ex)
 			{
-                EventSerialPortError(this, enumSerialError.ReceivedError, ex.Message);
+                EventSerialPortError?.Invoke(this, enumSerialError.ReceivedError, ex.Message);
 			}
 		}
 
@@ -149,7 +149,7 @@ namespace CefTools.SerialPortHelper
 				}
 				else
 				{
-					EventSerialPortError(this, enumSerialError.LinkError, "端口未开启！");
+					EventSerialPortError?.Invoke(this, enumSerialError.LinkError, "端口未开启！");
 				}
 			}
 		}
@@ -215,6 +215,7 @@ namespace CefTools.SerialPortHelper
             serialPort.Parity = ConfigSerialPort.Parity;
             serialPort.ReadTimeout = 20;
 			serialPort.ReadBufferSize = ConfigSerialPort.ReadBufferSize == 0 ? 1024 : ConfigSerialPort.ReadBufferSize;
+			serialPort.ReceivedBytesThreshold = ConfigSerialPort.ReceivedBytesThreshold == 0 ? 1 : ConfigSerialPort.ReceivedBytesThreshold;
 			CloseCom(out strError);
 
 			try
