@@ -263,6 +263,7 @@ namespace CefTools.CefModel
                     process.StartInfo.StandardErrorEncoding = encoding; //设置标准错误输出的编码  
                     process.EnableRaisingEvents = true;
                     process.StartInfo.WorkingDirectory = workspace;
+                    int processId = 0;
                     process.OutputDataReceived += (object s, DataReceivedEventArgs e) =>
                     {
                         if (timeout > 0 && processTimeouts.ContainsKey(process))
@@ -303,10 +304,10 @@ namespace CefTools.CefModel
                             processTimeouts[process].Timer.Dispose();
                             processTimeouts.TryRemove(process, out _);
                         }
-                        if (Form.RunningProcesses.ContainsKey(process.Id))
+                        if (Form.RunningProcesses.ContainsKey(processId))
                         {
                             Process temp;
-                            Form.RunningProcesses.TryRemove(process.Id, out temp);
+                            Form.RunningProcesses.TryRemove(processId, out temp);
                         }
                         if (callback.CanExecute && !callback.IsDisposed)
                         {
@@ -316,7 +317,7 @@ namespace CefTools.CefModel
                     Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH + ";" + workspace);
                     process.Start();
                     Environment.SetEnvironmentVariable("PATH", Form.ENVIRONMENT_PATH);
-                    int processId = process.Id;
+                    processId = process.Id;
                     Form.RunningProcesses.TryAdd(processId, process);
                     callback.ExecuteAsync(JLResponse.newInstance(0, "procId", process.Id));
                     process.BeginOutputReadLine();
@@ -362,7 +363,7 @@ namespace CefTools.CefModel
 
         private void Process_Exited(object sender, EventArgs e)
         {
-            int processId = ((Process)sender).Id;
+            int processId = Form.RunningProcesses.FirstOrDefault(item => item.Value == sender).Key;
             if (Form.RunningProcesses.ContainsKey(processId))
             {
                 Process temp;
