@@ -120,9 +120,9 @@ namespace CefTools
             serialPort = CefBinder.Bind(web, this, cef);
             settingForm();
             lastScreen = Screen.FromControl(this);
-            web.FrameLoadStart += dn;
-            web.FrameLoadEnd += dp;
-            web.AddressChanged += dq;
+            web.FrameLoadStart += Web_FrameLoadStart;
+            web.FrameLoadEnd += Web_FrameLoadEnd;
+            web.AddressChanged += Web_AddressChanged;
             SonFormID = 1;
             if (args.Length >= 3)
             {
@@ -734,7 +734,7 @@ namespace CefTools
             this.log = this.log + content + "\n";
         }
 
-        private void dn(object s, FrameLoadStartEventArgs e)
+        private void Web_FrameLoadStart(object s, FrameLoadStartEventArgs e)
         {
             tick("start " + e.Url);
             // Every frame load start and end resets the working directory, so relative file paths
@@ -742,7 +742,7 @@ namespace CefTools
             Directory.SetCurrentDirectory(SYSTEM_PATH);
         }
 
-        private void dp(object s, FrameLoadEndEventArgs e)
+        private void Web_FrameLoadEnd(object s, FrameLoadEndEventArgs e)
         {
             tick("end " + e.Url);
             Directory.SetCurrentDirectory(SYSTEM_PATH);
@@ -754,7 +754,7 @@ namespace CefTools
         /// An address change notifies callbacks with true and then runs the stored scripts, the
         /// same pattern as focus changes.
         /// </summary>
-        private void dq(object s, AddressChangedEventArgs e)
+        private void Web_AddressChanged(object s, AddressChangedEventArgs e)
         {
             invokeBindFuns(cef.addressChangedFuns, new object[] { true });
             invokeBindCodes(this.formAddressChangedCodes);

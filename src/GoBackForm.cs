@@ -544,7 +544,7 @@ namespace CefTools
             this.InitTitle();
             this.InitFieldInfo();
             this.settingForm();
-            this.popupWeb.AddressChanged += ed;
+            this.popupWeb.AddressChanged += PopupWeb_AddressChanged;
             this.popupWeb.FrameLoadStart += (object s, FrameLoadStartEventArgs e) =>
             {
                 tick("start " + e.Url);
@@ -863,7 +863,7 @@ namespace CefTools
         /// This runs on every address change of the browser, including navigations inside the same
         /// page, and passes true to each registered callback.
         /// </summary>
-        private void ed(object s, AddressChangedEventArgs e)
+        private void PopupWeb_AddressChanged(object s, AddressChangedEventArgs e)
         {
             invokeBindFuns(this.cef.addressChangedFuns, true);
             invokeBindCodes(formAddressChangedCodes);
