@@ -309,15 +309,13 @@ namespace CefTools
                 m.Result = new IntPtr(-1);
                 return;
             }
-            var obj = Marshal.PtrToStructure(m.LParam, typeof(NCCALCSIZE_PARAMS));
-            var structure = (NCCALCSIZE_PARAMS)obj;
+            var structure = (NCCALCSIZE_PARAMS)Marshal.PtrToStructure(m.LParam, typeof(NCCALCSIZE_PARAMS));
 
             if (IsZoomed(Handle))
             {
                 // The first field of NCCALCSIZE_PARAMS is the proposed window rectangle, so
                 // reading a RECT from lParam gives rgrc[0] as Windows sent it.
-                var rc = Marshal.PtrToStructure(m.LParam, typeof(RECT));
-                var rect = (RECT)rc;
+                var rect = (RECT)Marshal.PtrToStructure(m.LParam, typeof(RECT));
 
                 IntPtr monitor = MonitorFromWindow(Handle, MONITOR_DEFAULTTONEAREST);
                 if (monitor == IntPtr.Zero)

@@ -356,7 +356,6 @@ namespace CefTools.CefModel
                 }
                 try
                 {
-                    FileInfo file_info = new FileInfo(filepath);
                     using FileStream fs = new FileStream(filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
 
                     //不带BOM的UTF-8格式
@@ -440,9 +439,6 @@ namespace CefTools.CefModel
                         return;
                     }
 
-                    FileInfo file_info = new FileInfo(filepath);
-
-
                     using (FileStream fs = new FileStream(filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                     {
                         fs.Write(bytes, 0, bytes.Length);
@@ -469,9 +465,6 @@ namespace CefTools.CefModel
                         await callback.ExecuteAsync(false);
                         return;
                     }
-
-                    FileInfo file_info = new FileInfo(filepath);
-
 
                     string[] buffString = bytesString.Split(' ');
                     byte[] buffByte = new byte[buffString.Length];
@@ -556,7 +549,6 @@ namespace CefTools.CefModel
                         if (fileDialog.ShowDialog() == DialogResult.OK)
                         {
                             string filePath = fileDialog.FileName;
-                            FileInfo file_info = new FileInfo(filePath);
                             using FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
                             fs.Write(bytes, 0, bytes.Length);
                             fs.Close();
@@ -1026,9 +1018,9 @@ namespace CefTools.CefModel
             }
             else if (form is GoBackForm)
             {
-                GoBackForm oBackForm = (GoBackForm)form;
-                oBackForm.Invoke(new MethodInvoker(() => {
-                    oBackForm.exitApplication();
+                GoBackForm goBackForm = (GoBackForm)form;
+                goBackForm.Invoke(new MethodInvoker(() => {
+                    goBackForm.exitApplication();
                 }));
             }
         }

@@ -24,7 +24,7 @@ namespace CefTools.CefModel
                 // A null string makes GetBytes throw, which ends up as code -1 rather than an
                 // empty array.
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(str);
-                return JLResponseCodec.newInstance(0, (object)bytes);
+                return JLResponseCodec.newInstance(0, bytes);
             }catch(Exception e) {
                 return JLResponseCodec.newInstance(-1, e.Message);
             }
@@ -36,7 +36,7 @@ namespace CefTools.CefModel
                 // Encoding.Unicode is UTF-16 little-endian, two bytes per BMP character: "AB"
                 // becomes 41 00 42 00.
                 byte[] bytes = System.Text.Encoding.Unicode.GetBytes(str);
-                return JLResponseCodec.newInstance(0, (object)bytes);
+                return JLResponseCodec.newInstance(0, bytes);
             } catch (Exception e) {
                 return JLResponseCodec.newInstance(-1, e.Message);
             }

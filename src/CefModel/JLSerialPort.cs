@@ -454,7 +454,7 @@ namespace CefTools.CefModel
             if (dic.ContainsKey("ReadBufferSize"))
             {
                 var readBufferSize = dic["ReadBufferSize"].ToString();
-                serialPortConfig.ReadBufferSize = int.Parse(readBufferSize.ToString());
+                serialPortConfig.ReadBufferSize = int.Parse(readBufferSize);
             }
             var msg = "PortName:" + serialPortConfig.PortName + "\n" +
                     $"BaudRate:{serialPortConfig.BaudRate}\n" +

@@ -91,7 +91,7 @@ namespace CefTools.CefModel
 
                 var wparam = new IntPtr(type);
                 var lparam = new IntPtr((windowPoint.Y << 16) | (windowPoint.X & 0xffff));
-                SendMessageToSystem(WM_NCLBUTTONDOWN, ((IntPtr)wparam).ToInt32(), ((IntPtr)lparam).ToInt32());
+                SendMessageToSystem(WM_NCLBUTTONDOWN, wparam.ToInt32(), lparam.ToInt32());
             }));
 
             return new JLResponse();
