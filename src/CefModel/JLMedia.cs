@@ -200,7 +200,7 @@ namespace CefTools.CefModel
             }
         }
 
-        public void pauseAudio(Dictionary<string, object> dis, IJavascriptCallback callback)
+        public void pauseAudio(Dictionary<string, object> dic, IJavascriptCallback callback)
         {
             if (audioOutEvent != null)
             {
@@ -208,7 +208,7 @@ namespace CefTools.CefModel
             }
         }
 
-        public void stopAudio(Dictionary<string, object> dis, IJavascriptCallback callback)
+        public void stopAudio(Dictionary<string, object> dic, IJavascriptCallback callback)
         {
             if (audioOutEvent != null)
             {

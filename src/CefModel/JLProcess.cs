@@ -475,7 +475,7 @@ namespace CefTools.CefModel
         /// <param name="procId"></param>
         private void StopProcess(int procId)
         {
-            Task.Factory.StartNew((Action)(() =>
+            Task.Factory.StartNew(() =>
             {
                 if (!Form.RunningProcesses.ContainsKey(procId))
                 {
@@ -489,14 +489,14 @@ namespace CefTools.CefModel
                     proc.Close();
                     proc.Dispose();
                 }
-                foreach (var processName in Process.GetProcesses().Where(HasName))
+                foreach (var process in Process.GetProcesses().Where(HasName))
                 {
-                   Console.WriteLine(processName.ProcessName);
-                    if (processName.ProcessName == "PING" || processName.ProcessName == "ping" || processName.ProcessName == "make")
+                   Console.WriteLine(process.ProcessName);
+                    if (process.ProcessName == "PING" || process.ProcessName == "ping" || process.ProcessName == "make")
                     {
                         try
                         {
-                            processName.Kill();
+                            process.Kill();
                         }
                         catch (Exception)
                         {
@@ -506,7 +506,7 @@ namespace CefTools.CefModel
                 }
                 Process temp;
                 Form.RunningProcesses.TryRemove(procId, out temp);
-            }));
+            });
         }
 
 
@@ -545,14 +545,14 @@ namespace CefTools.CefModel
                     proc.Close();
                     proc.Dispose();
                 }
-                foreach (var processName in Process.GetProcesses().Where(HasName))
+                foreach (var process in Process.GetProcesses().Where(HasName))
                 {
-                    Console.WriteLine(processName.ProcessName);
-                    if (processName.ProcessName == "PING" || processName.ProcessName == "ping" || processName.ProcessName == "make")
+                    Console.WriteLine(process.ProcessName);
+                    if (process.ProcessName == "PING" || process.ProcessName == "ping" || process.ProcessName == "make")
                     {
                         try
                         {
-                            processName.Kill();
+                            process.Kill();
                         }
                         catch (Exception)
                         {

@@ -33,14 +33,14 @@ namespace CefTools.CefModel
         public static extern int JL_writeDataToDevice(IntPtr handler, byte[] cmdBuf, int cmdLen, byte[] inBuf,
             int inLen);
 
-        private IntPtr hook;
+        private IntPtr currentPtr;
 
         private readonly HashSet<long> openHandles = new HashSet<long>();
 
 
         public JLUsb()
         {
-            hook = IntPtr.Zero;
+            currentPtr = IntPtr.Zero;
         }
 
         
@@ -56,7 +56,7 @@ namespace CefTools.CefModel
             }
             else
             {
-                hook = ptr;
+                currentPtr = ptr;
                 lock (openHandles)
                 {
                     openHandles.Add((long)ptr);
@@ -82,9 +82,9 @@ namespace CefTools.CefModel
                     return JLResponse.newInstance(-1, "device is not open: " + ptrAddress);
                 }
             }
-            if (hook.ToInt64() == ptrAddress)
+            if (currentPtr.ToInt64() == ptrAddress)
             {
-                hook = IntPtr.Zero;
+                currentPtr = IntPtr.Zero;
             }
             var ptr = new IntPtr(ptrAddress);
             JL_closeDevice(ptr);
@@ -188,7 +188,7 @@ namespace CefTools.CefModel
 
         public long getCurrentPtr()
         {
-            return hook.ToInt64();
+            return currentPtr.ToInt64();
         }
 
         public string[] listDevices()
