@@ -89,9 +89,7 @@ namespace CefTools.CefModel
                 var point = new Point(X, Y);
                 var windowPoint = form.PointToScreen(point);
 
-                var wparam = new IntPtr(type);
-                var lparam = new IntPtr((windowPoint.Y << 16) | (windowPoint.X & 0xffff));
-                SendMessageToSystem(WM_NCLBUTTONDOWN, wparam.ToInt32(), lparam.ToInt32());
+                SendMessageToSystem(WM_NCLBUTTONDOWN, type, (windowPoint.Y << 16) | (windowPoint.X & 0xffff));
             }));
 
             return new JLResponse();
